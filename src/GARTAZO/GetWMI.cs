@@ -5,6 +5,7 @@ using System.Management;
 using System.Collections.Generic;
 using Microsoft.Management.Infrastructure;
 using Microsoft.Management.Infrastructure.Options;
+using ReqRespDNClient;
 
 
 namespace GARTAZO
