@@ -167,7 +167,7 @@ namespace GARTAZO
         {
             // errNum is post-incremented, so errors are numbered ERR0, ERR1 and so on within one
             // call. Every error is both appended to the result and logged.
-            string s = string.Format("ERR{0}\x01MSG\x02Exception at {1}.  Msg={2}, HR={3:X}, Source={4}, Stack={5}\x03\x04",
+            string s = string.Format("ERR{0}\x01MSG\u0002Exception at {1}.  Msg={2}, HR={3:X}, Source={4}, Stack={5}\x03\x04",
                                      errNum++, location, ex.Message, ex.HResult, ex.Source, ex.StackTrace);
             result.Append(s);
             ReqRespDNClient.Request.RecordErrMsg("GARTAZO", s);
@@ -356,12 +356,8 @@ namespace GARTAZO
                                             // copy loop below. That is caught per property and
                                             // appended as an ERR record.
                                             int pCount = int.Parse(methodParams[1]);
-                                            // indexedParams has pCount slots, but output values
-                                            // are read at indexes 0 and up for every name after
-                                            // the inputs. Any output name beyond pCount throws
-                                            // IndexOutOfRange. That exception is swallowed by the
-                                            // empty catch, so returnValues stays partly filled.
-                                            object[] indexedParams = new object[pCount];
+                                            // indexedParams holds the inputs, then a slot for each output name after them
+                                            object[] indexedParams = new object[methodParams.Length - 2];
 
                                             int offset = 2;
                                             // Get input params
@@ -384,7 +380,7 @@ namespace GARTAZO
                                                     // InvokeMethod with an object array writes the out
                                                     // parameters back into the same array, so results
                                                     // are read from indexedParams.
-                                                    string value = GetStringFromObj(indexedParams[i - offset]);
+                                                    string value = GetStringFromObj(indexedParams[i - 2]);
                                                     returnValues += string.Format("<v{0}>{1}</v{0}>", i - offset, value);
                                                 }
                                             }

@@ -13,9 +13,7 @@ using System.Text;
 using System.Net;
 
 
-using System.Management.Automation;
 
-using ESXCtrlNameSpace;
 using EO.Pdf;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -871,7 +869,7 @@ namespace PelleRa
                         // check to see if this is a status request
                         if (request.Length > 7 && request.Substring(0, 7) == "RETCODE")
                         {
-                            string[] retStatTokens = request.Split(' ');
+                            string[] retStatTokens = request.Split(' ', '|');
 
                             int forPID = Convert.ToInt32("0" + retStatTokens[1]);
 
@@ -989,7 +987,7 @@ namespace PelleRa
             uint tid = NativeMethods.GetCurrentThreadId();
 
             foreach (ProcessThread thread in Process.GetCurrentProcess().Threads)
-                if (thread.Id == tid)
+                if (thread != null && thread.Id == tid)
                     return thread;
             return null;
         }
@@ -2072,7 +2070,7 @@ namespace PelleRa
                     try
                     {
                         hostObj.Connect();
-                        if (ESXCtrlNameSpace.ESXCtrl.CnxState.cnxOK == hostObj.ConnectionState)
+                        if (VMWareClient.ConnectionState.Connected == hostObj.ConnectionState)
                         {
                             res = true;
                         }

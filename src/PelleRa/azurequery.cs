@@ -10,7 +10,6 @@
  */
 using CommandLine.Utility;
 using ReqRespDNClient;
-using RequestResponseWinDN;
 using Azure;
 using Azure.Core;
 using Azure.Core.Pipeline;

@@ -437,13 +437,13 @@ namespace VMWareClient
                         String s = dy.val as String;
                         if (s == "running")
                             vms.m_guestState = VMWareVMStatusConsts.guestState.running;
-                        else if (s == "shuttingdown")
+                        else if (s == "shuttingDown")
                             vms.m_guestState = VMWareVMStatusConsts.guestState.shuttingdown;
                         else if (s == "resetting")
                             vms.m_guestState = VMWareVMStatusConsts.guestState.resetting;
                         else if (s == "standby")
                             vms.m_guestState = VMWareVMStatusConsts.guestState.standby;
-                        else if (s == "notrunning")
+                        else if (s == "notRunning")
                             vms.m_guestState = VMWareVMStatusConsts.guestState.notrunning;
                         else if (s == "unknown")
                             vms.m_guestState = VMWareVMStatusConsts.guestState.unknown;

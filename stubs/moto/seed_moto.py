@@ -1,13 +1,9 @@
 #!/usr/bin/env python3
 # Seeds moto's server (the AWS stand-in) through plain HTTP calls to its AWS APIs: CloudWatch metrics in two
 # namespaces with dimensions and datapoints from the last ten minutes, and tagged resources (an EC2 instance and an
-# S3 bucket) for the Resource Groups Tagging API, and an IAM user allowed everything with an access key (printed as
-# AWS_ACCESS_KEY_ID and AWS_SECRET_ACCESS_KEY lines). moto accepts any key and signature unless its credential check
-# is on: with MOTO_CHECK_KEYS=1 it is turned on after seeding, and from then on a call must be SigV4-signed with that
-# key, as AWS checks it (moto leaves User-Agent out of the signature, so the AWS SDK's own clients, which sign it,
-# are refused then). Seeding calls send an Authorization header that only names the service and region.
+# S3 bucket) for the Resource Groups Tagging API. moto accepts any key pair and signature.
+# Seeding calls send an Authorization header that only names the service and region.
 # Usage: seed_moto.py ENDPOINT [REGION]   (REGION defaults to us-east-1)
-import os
 import sys
 import urllib.parse
 import urllib.request
@@ -67,17 +63,4 @@ for namespace, name, dims, values in metrics:
             form[m + "Dimensions.member.%d.Value" % j] = val
     call("monitoring", form=form)
 
-# The key runs use; with MOTO_CHECK_KEYS=1 moto checks keys and signatures from the next call on.
-call("iam", form={"Action": "CreateUser", "Version": "2010-05-08", "UserName": "pellera"})
-call("iam", form={"Action": "PutUserPolicy", "Version": "2010-05-08", "UserName": "pellera", "PolicyName": "all",
-                  "PolicyDocument": '{"Version": "2012-10-17", "Statement": '
-                                    '[{"Effect": "Allow", "Action": "*", "Resource": "*"}]}'})
-answer = call("iam", form={"Action": "CreateAccessKey", "Version": "2010-05-08", "UserName": "pellera"})
-key_id = answer.split("<AccessKeyId>", 1)[1].split("</AccessKeyId>", 1)[0]
-secret = answer.split("<SecretAccessKey>", 1)[1].split("</SecretAccessKey>", 1)[0]
-if os.environ.get("MOTO_CHECK_KEYS") == "1":
-    urllib.request.urlopen(urllib.request.Request(endpoint + "/moto-api/reset-auth", data=b"0", method="POST",
-                                                  headers={"Content-Type": "text/plain"})).read()
-print("export AWS_ACCESS_KEY_ID=%s" % key_id)
-print("export AWS_SECRET_ACCESS_KEY=%s" % secret)
 print("seeded %s: instance %s, bucket %s, %d metrics" % (region, instance, bucket, len(metrics)), file=sys.stderr)

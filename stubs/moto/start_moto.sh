@@ -1,10 +1,8 @@
 #!/usr/bin/env bash
 # Starts moto's server, the stand-in for the AWS services (CloudWatch, Resource Groups Tagging, EC2, S3, STS), on
-# 127.0.0.1 and seeds it (seed_moto.py). Prints `export` lines for AWS_ENDPOINT_URL (the endpoint), AWS_ACCESS_KEY_ID
-# and AWS_SECRET_ACCESS_KEY (a key moto knows, see seed_moto.py): eval "$(stubs/moto/start_moto.sh)"
+# 127.0.0.1 and seeds it (seed_moto.py). Prints an `export` line for AWS_ENDPOINT_URL: eval "$(stubs/moto/start_moto.sh)"
 # Usage: start_moto.sh [PORT [REGION]]     (a free port when none is given; REGION defaults to us-east-1)
 #        start_moto.sh stop PORT
-# MOTO_CHECK_KEYS=1 turns on moto's key and signature check after seeding (seed_moto.py says more).
 # moto_server needs flask_cors: only that module, from Debian's python3-flask-cors, is put on PYTHONPATH.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)

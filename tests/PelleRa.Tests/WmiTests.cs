@@ -63,7 +63,7 @@ namespace PelleRa.Tests
         public void MissingPropertyGivesErrorRecordAndTheOthersStillCome()
         {
             string reply = Run("winsrv1", "LAB\\monitor", "s3cret", "Win32_OperatingSystem", "P", new[] { "Caption", "NoSuchProp", "Version" });
-            Assert.StartsWith("Win32_OperatingSystem0\u0001Caption\u0002Microsoft Windows Server 2019 Standard\u0003ERR0\u0001MSG", reply);
+            Assert.StartsWith("Win32_OperatingSystem0\u0001Caption\u0002Microsoft Windows Server 2019 Standard\u0003ERR0\u0001MSG\u0002Exception at", reply);
             Assert.Contains("Getting property value Win32_OperatingSystem:NoSuchProp.", reply);
             Assert.Contains("Msg=Not found", reply);
             Assert.EndsWith("\u0004Version\u000210.0.17763\u0003\u0004", reply);
@@ -74,8 +74,8 @@ namespace PelleRa.Tests
         {
             // the count gives the argument array's length; InvokeMethod writes the out-values into it
             const string query = "SELECT * FROM Win32_Process WHERE ProcessId = 812";
-            string reply = Run("winsrv1", "LAB\\monitor", "s3cret", query, "S", new[] { "GetOwner:2:::User:Domain" });
-            Assert.Equal(query + "0\u0001GetOwner:2:::User:Domain\u0002<v0>NETWORK SERVICE</v0><v1>NT AUTHORITY</v1>\u0003\u0004", reply);
+            string reply = Run("winsrv1", "LAB\\monitor", "s3cret", query, "S", new[] { "GetOwner:0:User:Domain" });
+            Assert.Equal(query + "0\u0001GetOwner:0:User:Domain\u0002<v0>NETWORK SERVICE</v0><v1>NT AUTHORITY</v1>\u0003\u0004", reply);
         }
 
         [Fact]
@@ -90,7 +90,7 @@ namespace PelleRa.Tests
         {
             // WMI cannot connect; WS-Man (the real package, without its native libmi here) fails too and its record replaces WMI's
             string reply = Run("nosuchhost", "LAB\\monitor", "s3cret", "Win32_OperatingSystem", "P", new[] { "Caption" });
-            Assert.StartsWith("ERR0\u0001MSG", reply);
+            Assert.StartsWith("ERR0\u0001MSG\u0002Exception at", reply);
             Assert.Contains("Computer=nosuchhost", reply);
             Assert.Contains("for WS-MAN", reply);
             Assert.DoesNotContain("via WMI", reply);
