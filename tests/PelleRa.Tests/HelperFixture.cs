@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using PAHost;
 using Xunit;
 
@@ -10,14 +11,22 @@ namespace PelleRa.Tests
     public class HelperFixture : IDisposable
     {
         public static readonly string ExePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PelleRa.exe");
-        public static readonly string DataDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data");
+        public static readonly string DataDir = SourceDataDir();
 
         public readonly CentralServer Server = new CentralServer();
         public readonly string LogPath = Path.Combine(Path.GetTempPath(), "PelleRa-tests-" + Guid.NewGuid().ToString("N") + ".log");
         public readonly HelperHost Host;
 
+        private static string SourceDataDir([CallerFilePath] string source = "")
+        {
+            return Path.Combine(Path.GetDirectoryName(source), "Data");
+        }
+
         public HelperFixture()
         {
+            // the ESX and WMI stand-ins' data, read by the helper's AppDomain from the process environment
+            Environment.SetEnvironmentVariable("ESX_STANDIN_DIR", Path.Combine(DataDir, "esx"));
+            Environment.SetEnvironmentVariable("WMI_STANDIN_DIR", Path.Combine(DataDir, "wmi"));
             Host = new HelperHost(ExePath, Server.Port, LogPath, runMinutes: 600);
         }
 
