@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+using PAHost;
+using Xunit;
+
+namespace PelleRa.Tests
+{
+    // The PDF command through the program: a page served here on 127.0.0.1 (a port of its own per test, so the
+    // helper's 15 s reuse keyed by URL + extension never joins two tests) rendered by the renderer's stand-in
+    [Collection("PelleRa")]
+    public class PdfJobTests : IDisposable
+    {
+        private readonly HelperFixture m_fx;
+        private readonly HttpListener m_page = new HttpListener();
+        private readonly List<string> m_cookies = new List<string>();
+        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "pdfjob-" + Guid.NewGuid().ToString("N"));
+        private readonly string m_url;
+
+        public PdfJobTests(HelperFixture fx)
+        {
+            m_fx = fx;
+            Directory.CreateDirectory(m_dir);
+            m_url = string.Format("http://127.0.0.1:{0}/page.html", CentralServer.FreePort());
+            m_page.Prefixes.Add(m_url.Replace("page.html", ""));
+            m_page.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        private void Serve()
+        {
+            try
+            {
+                while (true)
+                {
+                    HttpListenerContext ctx = m_page.GetContext();
+                    lock (m_cookies)
+                        m_cookies.Add(ctx.Request.Headers["Cookie"] ?? "");
+                    byte[] body = Encoding.UTF8.GetBytes("<html><body><h1>Status page</h1></body></html>");
+                    ctx.Response.OutputStream.Write(body, 0, body.Length);
+                    ctx.Response.Close();
+                }
+            }
+            catch (Exception)
+            {
+                // listener closed
+            }
+        }
+
+        public void Dispose()
+        {
+            m_page.Close();
+            Directory.Delete(m_dir, true);
+        }
+
+        private uint Pdf(string query, string file, string options = "")
+        {
+            return m_fx.Host.Run(string.Format("PDF|-URL={0}{1} -FILEOUT={2} -CONV_DELAY=0 {3}", m_url, query, Path.Combine(m_dir, file), options));
+        }
+
+        [Fact]
+        public void PdfTakesPaperSizeAndLayoutSendsTheSessionCookieAndIsStampedAsEvaluation()
+        {
+            Assert.Equal(0u, Pdf("?SSID=abc", "r.pdf", "-PAPER_SIZE=1 -LAYOUT=1"));
+
+            string pdf = File.ReadAllText(Path.Combine(m_dir, "r.pdf"), Encoding.GetEncoding(28591));
+            Assert.Contains("/MediaBox [0 0 841.68 595.44]", pdf);  // A4 landscape, points
+            Assert.Contains("(Status page) Tj", pdf);
+            Assert.Contains("Evaluation output", pdf);            // the placeholder key licenses nothing
+            Assert.Contains("app_sessionid=abc", m_cookies);
+        }
+
+        [Theory]
+        [InlineData("r.jpg", "-DESIRED_WIDTH=960", 960, 480)]  // 10 x 5 inches
+        [InlineData("r.png", "-PAPER_SIZE=2", 1122, 1588)]     // A3 portrait, 11.69 x 16.54 inches
+        public void ImageIsThePageSizeAt96DpiAndTheInterimPdfIsGone(string file, string options, int width, int height)
+        {
+            Assert.Equal(0u, Pdf("", file, options));
+
+            using (Image img = Image.FromFile(Path.Combine(m_dir, file)))
+                Assert.Equal(new Size(width, height), img.Size);
+            Assert.False(File.Exists(Path.Combine(m_dir, "r.pdf")));
+        }
+
+        [Fact]
+        public void SameUrlAgainWithin15SecondsCopiesTheFirstOutput()
+        {
+            Assert.Equal(0u, Pdf("?reuse", "first.pdf"));
+            Assert.Equal(0u, Pdf("?reuse", "second.pdf", "-PAPER_SIZE=2"));
+
+            Assert.Equal(File.ReadAllBytes(Path.Combine(m_dir, "first.pdf")), File.ReadAllBytes(Path.Combine(m_dir, "second.pdf")));
+            Assert.Single(m_cookies);  // the page was fetched once
+        }
+
+        [Fact]
+        public void UnreachableUrlAnswersLoadFailure()
+        {
+            string url = string.Format("http://127.0.0.1:{0}/page.html", CentralServer.FreePort());
+            string file = Path.Combine(m_dir, "r.pdf");
+            Assert.Equal(0x80000008u, m_fx.Host.Run(string.Format("PDF|-URL={0} -FILEOUT={1} -CONV_DELAY=0", url, file), 30));
+            Assert.False(File.Exists(file));
+        }
+    }
+}
