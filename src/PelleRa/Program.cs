@@ -1653,7 +1653,8 @@ namespace PelleRa
                     if (vm.m_guestState == 1 && guest_vm.Count == 0)
                         guest_vm.Add(vm.m_name);
 
-                    running_vms.Add(vm.m_name);
+                    if (vm.m_powerState == 1)
+                        running_vms.Add(vm.m_name);
                 }
 
 
