@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Security.Authentication;
 using VMWareClient;
 using Xunit;
@@ -16,12 +15,7 @@ namespace PelleRa.Tests
 
         public VMWareHostTests()
         {
-            Environment.SetEnvironmentVariable("ESX_STANDIN_DIR", DataFolder());
-        }
-
-        private static string DataFolder([CallerFilePath] string source = "")
-        {
-            return Path.Combine(Path.GetDirectoryName(source), "Data", "esx");
+            Environment.SetEnvironmentVariable("ESX_STANDIN_DIR", Path.Combine(HelperFixture.DataDir, "esx"));
         }
 
         private static VMWareHost LoggedIn()

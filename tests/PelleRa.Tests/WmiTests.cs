@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using GARTAZO;
 using PAHost;
 using ReqRespDNClient;
@@ -18,18 +17,12 @@ namespace PelleRa.Tests
         {
             Request.sHostServer = "127.0.0.1";
             Request.sPort = (ushort)m_server.Port;
-            Environment.SetEnvironmentVariable("WMI_STANDIN_DIR", Path.Combine(SourceDir(), "Data", "wmi"));
+            Environment.SetEnvironmentVariable("WMI_STANDIN_DIR", Path.Combine(HelperFixture.DataDir, "wmi"));
         }
 
         public void Dispose()
         {
             m_server.Dispose();
-            Environment.SetEnvironmentVariable("WMI_STANDIN_DIR", null);
-        }
-
-        private static string SourceDir([CallerFilePath] string file = "")
-        {
-            return Path.GetDirectoryName(file);
         }
 
         // objects: OBJ, REQ, then its PROP list, for each requested object
