@@ -869,7 +869,7 @@ namespace PelleRa
                         // check to see if this is a status request
                         if (request.Length > 7 && request.Substring(0, 7) == "RETCODE")
                         {
-                            string[] retStatTokens = request.Split(' ', '|');
+                            string[] retStatTokens = request.Split(' ');
 
                             int forPID = Convert.ToInt32("0" + retStatTokens[1]);
 
@@ -1653,8 +1653,7 @@ namespace PelleRa
                     if (vm.m_guestState == 1 && guest_vm.Count == 0)
                         guest_vm.Add(vm.m_name);
 
-                    if (vm.m_powerState == 1)
-                        running_vms.Add(vm.m_name);
+                    running_vms.Add(vm.m_name);
                 }
 
 

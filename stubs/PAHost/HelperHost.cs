@@ -94,7 +94,7 @@ namespace PAHost
 
         public uint RetCode(uint key)
         {
-            return Send(string.Format("RETCODE {0}|{1}", HelperPid, key));
+            return Send(string.Format("RETCODE {0} |{1}", HelperPid, key));
         }
 
         // sends a command and polls RETCODE until its result is in (uint.MaxValue = still running)

@@ -77,7 +77,7 @@ namespace PelleRa.Tests
         }
 
         [Fact]
-        public void VmCountersGivesTheCountersOfARunningVmWithTheRunningVmsAsInstances()
+        public void VmCountersGivesTheCountersOfARunningVmWithEveryVmOfTheHostAsInstances()
         {
             Assert.Equal(0u, m_fx.Host.Run("ESX_GET_VM_COUNTERS|" + Login + " -CID=102 -DEXID=vc-1"));
             XElement r = Slot("vc-1");
@@ -86,7 +86,7 @@ namespace PelleRa.Tests
             Assert.Equal("pavm.powerState", (string)r.Element("counter0"));
             Assert.Equal("cpu.usage.AVERAGE", (string)r.Element("counter8"));
             Assert.Equal("CPU usage as a percentage during the interval", (string)r.Element("desc8"));
-            Assert.Equal(new[] { "web01" }, r.Element("instances8").Elements("i").Select(e => (string)e));
+            Assert.Equal(new[] { "web01", "db01" }, r.Element("instances8").Elements("i").Select(e => (string)e));
         }
 
         [Fact]
