@@ -53,14 +53,18 @@ namespace PelleRa.Tests
         }
 
         [Fact]
-        public void ActionPassesItsArgumentsAndReturnsZero()
+        public void ActionPassesItsArgumentsReturnsZeroAndGivesItsErrorsAsPlainText()
         {
-            PutScript("psact", "param($a, $b)\nWrite-Output \"got $a and $b\"\nexit 5", "alpha \"beta gamma\"", 60);
+            PutScript("psact", "param($a, $b)\nWrite-Output \"got $a and $b\"\nWrite-Error \"$b was slow\"\nexit 5", "alpha \"beta gamma\"", 60);
             Assert.Equal(0u, m_fx.Host.Run("PSHELL_ACT|-DEXID=psact"));
 
-            string output = "";
-            Result("psact").ReadFromArchive("OUTPUT", ref output, "");
+            string output = "", errors = "";
+            XMLArchive ar = Result("psact");
+            ar.ReadFromArchive("OUTPUT", ref output, "");
+            ar.ReadFromArchive("ERRORS", ref errors, "");
             Assert.Contains("got alpha and beta gamma", output);
+            Assert.Contains("beta gamma was slow", errors);
+            Assert.DoesNotContain("\x1B", errors);
         }
 
         [Fact]
