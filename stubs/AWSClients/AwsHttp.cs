@@ -1,6 +1,7 @@
 // Stands in for the AWS SDK's request pipeline under the CloudWatch and Resource Groups Tagging clients (their
 // packages are not served): finds the endpoint (AWS_ENDPOINT_URL when set, else the region's public one), signs the
-// call with AWSSDK.Core's SigV4 signer, posts it, and throws an error answer as AmazonServiceException.
+// call with AWSSDK.Core's SigV4 signer, posts it, and throws an error answer or a failed connection as
+// AmazonServiceException.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,7 +30,7 @@ namespace AWSClients
             this.serviceName = serviceName;
         }
 
-        public Uri Endpoint()
+        private Uri Endpoint()
         {
             string url = Environment.GetEnvironmentVariable("AWS_ENDPOINT_URL");
             if (string.IsNullOrEmpty(url))
@@ -54,12 +55,7 @@ namespace AWSClients
             {
                 signed.Headers["X-Amz-Target"] = target;
             }
-            ImmutableCredentials creds = credentials.GetCredentials();
-            if (creds.UseToken)
-            {
-                signed.Headers["X-Amz-Security-Token"] = creds.Token;
-            }
-            new AWS4Signer().Sign(signed, new SigningConfig(serviceName, region), null, creds);
+            new AWS4Signer().Sign(signed, new SigningConfig(serviceName, region), null, credentials.GetCredentials());
 
             HttpWebRequest http = (HttpWebRequest)WebRequest.Create(new Uri(endpoint, "/"));
             http.Method = "POST";
@@ -75,12 +71,12 @@ namespace AWSClients
                 }
             }
             http.ContentLength = signed.Content.Length;
-            using (Stream s = http.GetRequestStream())
-            {
-                s.Write(signed.Content, 0, signed.Content.Length);
-            }
             try
             {
+                using (Stream s = http.GetRequestStream())
+                {
+                    s.Write(signed.Content, 0, signed.Content.Length);
+                }
                 using (HttpWebResponse resp = (HttpWebResponse)http.GetResponse())
                 {
                     return ReadBody(resp);
@@ -92,6 +88,11 @@ namespace AWSClients
                 {
                     throw ServiceError(ReadBody(resp), resp.StatusCode, ex);
                 }
+            }
+            catch (WebException ex)
+            {
+                // no answer (connection refused, name not found, time-out): a service error, as the SDK's clients raise it
+                throw new AmazonServiceException(ex.Message, ex);
             }
         }
 

@@ -1,13 +1,14 @@
 // Stand-in for the EO.Pdf HTML-to-PDF renderer (EO.Pdf.HtmlToPdf and its options, EO.Pdf.Runtime): a plain
 // converter, not a browser engine. It fetches the page (or takes the given HTML), keeps its visible text and writes
-// a one-page PDF of Options.PageSize holding that text in Helvetica; no script runs and no image is drawn, so
-// Result.PageImages holds blank white pages. It cannot verify any licence key, so it stays unlicensed and stamps
-// an evaluation line into every PDF it writes.
+// a PDF of Options.PageSize holding that text in Helvetica, on as many pages as it needs; no script runs and no
+// image is drawn, so Result.PageImages holds a blank white image per page. It cannot verify any licence key, so it
+// stays unlicensed and stamps an evaluation line into every page it writes.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -85,17 +86,21 @@ namespace EO.Pdf
         public static HtmlToPdfResult ConvertHtml(string html, string file)
         {
             HtmlToPdfOptions options = Options;
-            WritePdf(file, options, VisibleText(html));
+            int pages = WritePdf(file, options, VisibleText(html));
             HtmlToPdfResult result = new HtmlToPdfResult();
             if (options.GeneratePageImages)
             {
-                Bitmap page = new Bitmap((int)Math.Round(options.PageSize.Width * 96), (int)Math.Round(options.PageSize.Height * 96));
-                page.SetResolution(96, 96);
-                using (Graphics g = Graphics.FromImage(page))
+                result.PageImages = new Image[pages];
+                for (int i = 0; i < pages; i++)
                 {
-                    g.Clear(Color.White);
+                    Bitmap page = new Bitmap((int)Math.Round(options.PageSize.Width * 96), (int)Math.Round(options.PageSize.Height * 96));
+                    page.SetResolution(96, 96);
+                    using (Graphics g = Graphics.FromImage(page))
+                    {
+                        g.Clear(Color.White);
+                    }
+                    result.PageImages[i] = page;
                 }
-                result.PageImages = new Image[] { page };
             }
             t_result = result;
             EO.Base.Runtime.Log(string.Format("Converted {0} characters of HTML into [{1}]", html.Length, file));
@@ -150,15 +155,16 @@ namespace EO.Pdf
             return lines;
         }
 
-        private static void WritePdf(string file, HtmlToPdfOptions options, List<string> text)
+        // Writes the lines on as many pages as they need, each page opening with the evaluation line; returns the page count.
+        private static int WritePdf(string file, HtmlToPdfOptions options, List<string> text)
         {
             float pageW = options.PageSize.Width * 72, pageH = options.PageSize.Height * 72;
             RectangleF area = options.OutputArea.IsEmpty ? new RectangleF(0, 0, options.PageSize.Width, options.PageSize.Height) : options.OutputArea;
             float left = area.X * 72, top = pageH - area.Y * 72 - FontSize;
             int maxChars = Math.Max(1, (int)(area.Width * 72 / (FontSize * 0.56f)));
-            int maxLines = Math.Max(1, (int)((area.Height * 72 - FontSize) / Leading) + 1);
+            int linesPerPage = Math.Max(1, (int)((area.Height * 72 - FontSize) / Leading));  // below the evaluation line
 
-            List<string> lines = new List<string> { EvaluationLine };
+            List<string> lines = new List<string>();
             foreach (string line in text)
             {
                 string rest = line;
@@ -172,59 +178,54 @@ namespace EO.Pdf
                 }
                 lines.Add(rest);
             }
-            if (lines.Count > maxLines)
-                lines.RemoveRange(maxLines, lines.Count - maxLines);
+            int pages = Math.Max(1, (lines.Count + linesPerPage - 1) / linesPerPage);
 
-            StringBuilder content = new StringBuilder();
-            content.AppendFormat(CultureInfo.InvariantCulture, "BT /F1 {0} Tf {1} TL {2:0.##} {3:0.##} Td\n", FontSize, Leading, left, top);
-            for (int i = 0; i < lines.Count; i++)
+            // objects: 1 catalog, 2 page tree, 3 font, then a page and its content per page
+            List<string> objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", null, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>" };
+            StringBuilder kids = new StringBuilder();
+            for (int p = 0; p < pages; p++)
             {
-                content.Append(i == 0 ? "(" : "T* (");
-                foreach (char c in lines[i])
+                StringBuilder content = new StringBuilder();
+                content.AppendFormat(CultureInfo.InvariantCulture, "BT /F1 {0} Tf {1} TL {2:0.##} {3:0.##} Td\n({4}) Tj\n", FontSize, Leading, left, top, EvaluationLine);
+                foreach (string line in lines.Skip(p * linesPerPage).Take(linesPerPage))
                 {
-                    char ch = c > 255 ? '?' : c;
-                    if (ch == '(' || ch == ')' || ch == '\\')
-                        content.Append('\\');
-                    content.Append(ch);
+                    content.Append("T* (");
+                    foreach (char c in line)
+                    {
+                        char ch = c > 255 ? '?' : c;
+                        if (ch == '(' || ch == ')' || ch == '\\')
+                            content.Append('\\');
+                        content.Append(ch);
+                    }
+                    content.Append(") Tj\n");
                 }
-                content.Append(") Tj\n");
+                content.Append("ET");
+
+                kids.AppendFormat("{0} 0 R ", objects.Count + 1);
+                objects.Add(string.Format(CultureInfo.InvariantCulture, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {0:0.##} {1:0.##}] /Resources << /Font << /F1 3 0 R >> >> /Contents {2} 0 R >>", pageW, pageH, objects.Count + 2));
+                objects.Add("<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream");
             }
-            content.Append("ET");
+            objects[1] = "<< /Type /Pages /Kids [" + kids.ToString().TrimEnd() + "] /Count " + pages + " >>";
 
             Encoding latin1 = Encoding.GetEncoding(28591);
-            byte[] stream = latin1.GetBytes(content.ToString());
-            string[] objects =
-            {
-                "<< /Type /Catalog /Pages 2 0 R >>",
-                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-                string.Format(CultureInfo.InvariantCulture, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {0:0.##} {1:0.##}] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>", pageW, pageH),
-                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
-                "<< /Length " + stream.Length + " >>\nstream\n"
-            };
-
             using (MemoryStream pdf = new MemoryStream())
             {
                 Action<string> write = t => { byte[] b = latin1.GetBytes(t); pdf.Write(b, 0, b.Length); };
                 write("%PDF-1.4\n");
-                long[] offsets = new long[objects.Length];
-                for (int i = 0; i < objects.Length; i++)
+                long[] offsets = new long[objects.Count];
+                for (int i = 0; i < objects.Count; i++)
                 {
                     offsets[i] = pdf.Position;
-                    write(string.Format("{0} 0 obj\n{1}", i + 1, objects[i]));
-                    if (i == objects.Length - 1)
-                    {
-                        pdf.Write(stream, 0, stream.Length);
-                        write("\nendstream");
-                    }
-                    write("\nendobj\n");
+                    write(string.Format("{0} 0 obj\n{1}\nendobj\n", i + 1, objects[i]));
                 }
                 long xref = pdf.Position;
-                write("xref\n0 " + (objects.Length + 1) + "\n0000000000 65535 f \n");
+                write("xref\n0 " + (objects.Count + 1) + "\n0000000000 65535 f \n");
                 foreach (long offset in offsets)
                     write(offset.ToString("D10") + " 00000 n \n");
-                write("trailer\n<< /Size " + (objects.Length + 1) + " /Root 1 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
+                write("trailer\n<< /Size " + (objects.Count + 1) + " /Root 1 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
                 File.WriteAllBytes(file, pdf.ToArray());
             }
+            return pages;
         }
     }
 }

@@ -149,9 +149,6 @@ class Handler(http.server.BaseHTTPRequestHandler):
     def token(self, tenant_id, form):
         tenant = self.server.inventory.tenant(tenant_id)
         client_id = form.get("client_id", "")
-        if form.get("grant_type") != "client_credentials":
-            return self.aad_error(400, "unsupported_grant_type", 70003,
-                                  "AADSTS70003: The app requested an unsupported grant type '%s'." % form.get("grant_type"))
         if tenant is None:
             return self.aad_error(400, "invalid_request", 90002,
                                   "AADSTS90002: Tenant '%s' not found. Check to make sure you have the correct tenant ID "
@@ -190,20 +187,15 @@ class Handler(http.server.BaseHTTPRequestHandler):
             return self.arm_error(401, "InvalidAuthenticationToken", "The access token is invalid or has expired.",
                                   {"WWW-Authenticate": 'Bearer authorization_uri="https://%s/", error="invalid_token"'
                                                        % LOGIN_HOST})
-        if self.command != "GET":
-            return self.arm_error(405, "MethodNotAllowed", "Only GET is served by the stand-in.")
         p = path.strip("/").split("/")
         low = [x.lower() for x in p]
         if low == ["subscriptions"]:
-            return self.send_json(200, {"count": {"type": "Total", "value": len(tenant.get("subscriptions", []))},
-                                        "value": [self.sub_json(tenant, s) for s in tenant.get("subscriptions", [])]})
+            return self.send_json(200, {"value": [self.sub_json(tenant, s) for s in tenant.get("subscriptions", [])]})
         if len(p) < 2 or low[0] != "subscriptions":
             return self.arm_error(404, "InvalidResourceType", "No route for %s." % path)
         sub = next((s for s in tenant.get("subscriptions", []) if s["subscriptionId"].lower() == low[1]), None)
         if sub is None:
             return self.arm_error(404, "SubscriptionNotFound", "The subscription '%s' could not be found." % p[1])
-        if len(p) == 2:
-            return self.send_json(200, self.sub_json(tenant, sub))
         if low[2:] == ["resourcegroups"]:
             return self.send_json(200, {"value": [self.group_json(sub, g) for g in sub.get("resourceGroups", [])]})
         if len(p) < 4 or low[2] != "resourcegroups":
@@ -211,8 +203,6 @@ class Handler(http.server.BaseHTTPRequestHandler):
         group = next((g for g in sub.get("resourceGroups", []) if g["name"].lower() == low[3]), None)
         if group is None:
             return self.arm_error(404, "ResourceGroupNotFound", "Resource group '%s' could not be found." % p[3])
-        if len(p) == 4:
-            return self.send_json(200, self.group_json(sub, group))
         if low[4:] == ["resources"]:
             return self.send_json(200, {"value": [self.res_json(sub, group, r) for r in group.get("resources", [])]})
         # /providers/{namespace}/{type}/{name}[/providers/microsoft.insights/{metricDefinitions|metrics}]
@@ -225,8 +215,6 @@ class Handler(http.server.BaseHTTPRequestHandler):
             return self.arm_error(404, "ResourceNotFound", "The Resource '%s/%s' under resource group '%s' was not "
                                                            "found." % (p[5] + "/" + p[6], p[7], p[3]))
         res_id = self.res_id(sub, group, res)
-        if len(p) == 8:
-            return self.send_json(200, self.res_json(sub, group, res))
         if len(p) == 11 and low[8:10] == ["providers", "microsoft.insights"]:
             if low[10] == "metricdefinitions":
                 return self.send_json(200, {"value": [self.def_json(res_id, res, m) for m in res.get("metrics", [])]})

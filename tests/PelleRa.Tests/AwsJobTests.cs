@@ -78,6 +78,23 @@ namespace PelleRa.Tests
         }
 
         [Fact]
+        public void AnEndpointThatDoesNotAnswerCountsAsBadCredentials()
+        {
+            string moto = Environment.GetEnvironmentVariable("AWS_ENDPOINT_URL");
+            Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL", "http://127.0.0.1:" + PAHost.CentralServer.FreePort());
+            try
+            {
+                Assert.Equal(1u, Aws("AWSGETMETRICS|" + Keys + " -REGION=eu-west-1 -ERRDEXID=awsdead-err -DEXID=awsdead"));
+                Assert.Equal(1u, Aws("AWSGETRESOURCES|" + Keys + " -REGION=eu-west-1 -DEXID=awsdead"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL", moto);
+            }
+            Assert.DoesNotContain(m_fx.Server.Requests(), r => r.Body.Contains("awsdead"));
+        }
+
+        [Fact]
         public void ValuesGiveTheLatestDatapointPerQuery()
         {
             string instanceID;

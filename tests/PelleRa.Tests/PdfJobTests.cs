@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -40,7 +41,9 @@ namespace PelleRa.Tests
                     HttpListenerContext ctx = m_page.GetContext();
                     lock (m_cookies)
                         m_cookies.Add(ctx.Request.Headers["Cookie"] ?? "");
-                    byte[] body = Encoding.UTF8.GetBytes("<html><body><h1>Status page</h1></body></html>");
+                    // "?long": a page of 150 paragraphs, longer than any sheet
+                    string rows = ctx.Request.Url.Query.Contains("long") ? string.Concat(Enumerable.Range(1, 150).Select(i => "<p>row " + i + "</p>")) : "";
+                    byte[] body = Encoding.UTF8.GetBytes("<html><body><h1>Status page</h1>" + rows + "</body></html>");
                     ctx.Response.OutputStream.Write(body, 0, body.Length);
                     ctx.Response.Close();
                 }
@@ -63,23 +66,25 @@ namespace PelleRa.Tests
         }
 
         [Fact]
-        public void PdfTakesPaperSizeAndLayoutSendsTheSessionCookieAndIsStampedAsEvaluation()
+        public void PdfTakesPaperSizeAndLayoutSendsTheSessionCookieGoesOnOverPagesAndIsStampedAsEvaluation()
         {
-            Assert.Equal(0u, Pdf("?SSID=abc", "r.pdf", "-PAPER_SIZE=1 -LAYOUT=1"));
+            Assert.Equal(0u, Pdf("?SSID=abc&long", "r.pdf", "-PAPER_SIZE=1 -LAYOUT=1"));
 
             string pdf = File.ReadAllText(Path.Combine(m_dir, "r.pdf"), Encoding.GetEncoding(28591));
             Assert.Contains("/MediaBox [0 0 841.68 595.44]", pdf);  // A4 landscape, points
             Assert.Contains("(Status page) Tj", pdf);
+            Assert.Contains("/Count 4", pdf);                     // 47 lines a page below the evaluation line
+            Assert.Contains("(row 150) Tj", pdf);
             Assert.Contains("Evaluation output", pdf);            // the placeholder key licenses nothing
             Assert.Contains("app_sessionid=abc", m_cookies);
         }
 
         [Theory]
-        [InlineData("r.jpg", "-DESIRED_WIDTH=960", 960, 480)]  // 10 x 5 inches
-        [InlineData("r.png", "-PAPER_SIZE=2", 1122, 1588)]     // A3 portrait, 11.69 x 16.54 inches
-        public void ImageIsThePageSizeAt96DpiAndTheInterimPdfIsGone(string file, string options, int width, int height)
+        [InlineData("r.jpg", "", "-DESIRED_WIDTH=960", 960, 480)]            // 10 x 5 inches
+        [InlineData("r.png", "?long", "-PAPER_SIZE=2", 1122, 2 * 1588)]  // A3 portrait, 11.69 x 16.54 inches, two pages
+        public void ImageIsThePagesSizeAt96DpiAndTheInterimPdfIsGone(string file, string query, string options, int width, int height)
         {
-            Assert.Equal(0u, Pdf("", file, options));
+            Assert.Equal(0u, Pdf(query, file, options));
 
             using (Image img = Image.FromFile(Path.Combine(m_dir, file)))
                 Assert.Equal(new Size(width, height), img.Size);
