@@ -205,7 +205,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
             return self.arm_error(404, "ResourceGroupNotFound", "Resource group '%s' could not be found." % p[3])
         if low[4:] == ["resources"]:
             return self.send_json(200, {"value": [self.res_json(sub, group, r) for r in group.get("resources", [])]})
-        # /providers/{namespace}/{type}/{name}[/providers/microsoft.insights/{metricDefinitions|metrics}]
+        # /providers/{namespace}/{type}/{name}/providers/microsoft.insights/{metricDefinitions|metrics}
         if len(p) < 8 or low[4] != "providers":
             return self.arm_error(404, "InvalidResourceType", "No route for %s." % path)
         rtype = "/".join(low[5:7])
