@@ -117,7 +117,7 @@ namespace PelleRa
                 {
                     // Credentials are the USER/PASS arguments as an access key pair; a bad pair
                     // surfaces as an exception from the first GetMetricData call.
-                    AmazonCloudWatchClient clnt = new AmazonCloudWatchClient(new Amazon.Runtime.BasicAWSCredentials(inKey, inSKey), pointedServer);
+                    using AmazonCloudWatchClient clnt = new AmazonCloudWatchClient(new Amazon.Runtime.BasicAWSCredentials(inKey, inSKey), pointedServer);
 
                     GetMetricDataRequest req = new GetMetricDataRequest();
                     req.ScanBy = ScanBy.TimestampDescending;
@@ -183,6 +183,7 @@ namespace PelleRa
                                 else 
                                     builder.AppendFormat("{0}=-0\n", result.Id);
                             }
+                            req.NextToken = rslt.NextToken;
 
                         } while (req.NextToken != null); //null means no more pages
                     }
@@ -294,7 +295,7 @@ namespace PelleRa
             {
 
 
-                AmazonCloudWatchClient clnt = new AmazonCloudWatchClient(new Amazon.Runtime.BasicAWSCredentials(inKey, inSKey), pointedServer);
+                using AmazonCloudWatchClient clnt = new AmazonCloudWatchClient(new Amazon.Runtime.BasicAWSCredentials(inKey, inSKey), pointedServer);
                 ListMetricsRequest req = new ListMetricsRequest();
 
                 List<Metric> allMetrics = new List<Metric>();
@@ -433,7 +434,7 @@ namespace PelleRa
 
             try
             {
-                AmazonResourceGroupsTaggingAPIClient apiClient = new AmazonResourceGroupsTaggingAPIClient(new Amazon.Runtime.BasicAWSCredentials(inKey, inSKey), pointedServer);
+                using AmazonResourceGroupsTaggingAPIClient apiClient = new AmazonResourceGroupsTaggingAPIClient(new Amazon.Runtime.BasicAWSCredentials(inKey, inSKey), pointedServer);
                 Dictionary<string, string> AWSresources = new Dictionary<string, string>();
                 string paginationToken = null;
 
@@ -522,7 +523,7 @@ namespace PelleRa
             try
             {
 
-                AmazonSecurityTokenServiceClient apiClient = new AmazonSecurityTokenServiceClient(new Amazon.Runtime.BasicAWSCredentials(inKey, inSKey));
+                using AmazonSecurityTokenServiceClient apiClient = new AmazonSecurityTokenServiceClient(new Amazon.Runtime.BasicAWSCredentials(inKey, inSKey));
                 GetCallerIdentityRequest req = new GetCallerIdentityRequest();
                 GetCallerIdentityResponse resp = apiClient.GetCallerIdentity(req);
                 if (resp.UserId != null)

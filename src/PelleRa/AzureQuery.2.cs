@@ -46,6 +46,7 @@ namespace PelleRa
 
                 if (archive.SetXML(errMsg))
                 {
+                    errMsg = "";  // it held the fetched archive
                     string tenantID = "", clientID = "", clientSecret = "", resID = "";
                     List<AzureMetricValReq> metricReqs = new List<AzureMetricValReq>();
 
@@ -158,7 +159,18 @@ namespace PelleRa
                                     requestUrlAzure += "&$filter=" + Uri.EscapeDataString(filtExp);
                                 }
 
-                                HttpResponseMessage responseGetValues = httpGetValues.GetAsync(requestUrlAzure).Result;
+                                HttpResponseMessage responseGetValues;
+                                try
+                                {
+                                    responseGetValues = httpGetValues.GetAsync(requestUrlAzure).Result;
+                                }
+                                catch (Exception e)
+                                {
+                                    // a network failure abandons the remaining keys; the reply carries the error
+                                    errMsg = String.Format("Error retrieving metric values.  Err={0}", e.InnerException != null ? e.InnerException.Message : e.Message);
+                                    ReqRespDNClient.Request.RecordErrMsg("HandleGetMetricValues", String.Format("Request error: {0}", errMsg));
+                                    break;
+                                }
                                 if (responseGetValues.IsSuccessStatusCode)
                                 {
                                     string dataString = responseGetValues.Content.ReadAsStringAsync().Result;
@@ -212,12 +224,10 @@ namespace PelleRa
                                                                     ReqRespDNClient.Request.RecordErrMsg("HandleGetMetricValues", String.Format("No value returned for metric {0}", metricName));
                                                                 }
 
-                                                                // Dictionary.Add throws on a duplicate key, so a
-                                                                // metric returning more than one time series with a
-                                                                // timestamped last point, or the same metric name
-                                                                // requested under two keys, raises an exception here
-                                                                // that nothing in this method catches.
-                                                                valDict.Add(metricName, valStr);
+                                                                // A dimensioned value is keyed name(dimension), so the
+                                                                // same metric under two dimensions keeps both; several
+                                                                // time series of one key leave the last one's value.
+                                                                valDict[dimension.Length > 0 ? String.Format("{0}({1})", metricName, dimension) : metricName] = valStr;
                                                             }
                                                             else
                                                             {
@@ -252,6 +262,8 @@ namespace PelleRa
                         // failures do not invalidate it.
                         ReturnAccessToken(tenantID, clientID, token);
                     }
+                    else
+                        errMsg = allErrMsgs;
                 }
                 else
                     errMsg = "corrupt XML archive";
@@ -662,9 +674,9 @@ namespace PelleRa
 
                 foreach ( SubscriptionResource subResource in vms )
                 {
-                    // The map goes from subscription ID to the last segment of the subscription
-                    // resource ID, and it is used below to label each resource.
-                    subIDs[subResource.Id.SubscriptionId] = subResource.Id.Name;
+                    // The map goes from subscription ID to the subscription's display name, and it
+                    // is used below to label each resource.
+                    subIDs[subResource.Id.SubscriptionId] = subResource.Data.DisplayName;
                     {
                         foreach ( ResourceGroupResource resGroupElement in subResource.GetResourceGroups() )
                         {

@@ -111,13 +111,12 @@ namespace PelleRa
                 req.KeepAlive = false;
                 req.Timeout = 30 * 1000; // 30 sec
                 req.Method = "GET";
+                // the page's certificate must verify, as the renderer's own download requires (Main's callback accepts any)
+                req.ServerCertificateValidationCallback = (sender, cert, chain, errors) => errors == System.Net.Security.SslPolicyErrors.None;
 
-                WebResponse resp = req.GetResponse();
-
-                Stream dataStream = resp.GetResponseStream();
-                StreamReader reader = new StreamReader(dataStream, Encoding.UTF8);
-                sHTML = reader.ReadToEnd();
-                reader.Close(); dataStream.Close(); resp.Close();
+                using (WebResponse resp = req.GetResponse())
+                using (StreamReader reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+                    sHTML = reader.ReadToEnd();
             }
             catch (Exception ex)
             {
@@ -172,7 +171,7 @@ namespace PelleRa
             ImageFormat imgFormat = ImageFormat.Jpeg;
             if (ext == ".jpg" || ext == ".jpeg")
             {
-                outputLocation = outputLocation.Replace(ext, ".pdf");
+                outputLocation = Path.ChangeExtension(outputLocation, ".pdf");
                 doJPGconversion = true;
                 imgFormat = ImageFormat.Jpeg;
             }
@@ -180,7 +179,7 @@ namespace PelleRa
             // add support for PNG
             if (ext == ".png")
             {
-                outputLocation = outputLocation.Replace(ext, ".pdf");
+                outputLocation = Path.ChangeExtension(outputLocation, ".pdf");
                 doJPGconversion = true;
                 imgFormat = ImageFormat.Png;
             }
@@ -323,7 +322,7 @@ namespace PelleRa
 
                     EO.Pdf.HtmlToPdf.Options.GeneratePageImages = doJPGconversion;
 
-                    EO.Pdf.HtmlToPdf.Options.SSLVerificationMode = EO.Pdf.SSLVerificationMode.None;
+                    EO.Pdf.HtmlToPdf.Options.SSLVerificationMode = EO.Pdf.SSLVerificationMode.Full;
 
                     // 2 minutes 
                     EO.Pdf.HtmlToPdf.EngineIdleTimeout = new TimeSpan(0, 2, 0);
@@ -1044,11 +1043,9 @@ namespace PelleRa
 
                                 if (IsInQuotes)
                                     break;
-                                else if (i > iargStart + 1)
-                                {
+                                else if (i > iargStart)
                                     argSet.Add(cmdAndserver[1].Substring(iargStart, i - iargStart));
-                                    iargStart = i + 1;
-                                }
+                                iargStart = i + 1;
                                 break;
                             case '"':
                                 IsInQuotes = !IsInQuotes;
@@ -1056,7 +1053,7 @@ namespace PelleRa
                         }
                     }
 
-                    if (i > iargStart + 1)
+                    if (i > iargStart)
                     {
                         argSet.Add(cmdAndserver[1].Substring(iargStart, i - iargStart));
                     }
@@ -1279,7 +1276,7 @@ namespace PelleRa
             {
                 bool bSaveObj = false;
 
-                if ((DateTime.Now - hostObj.CreatedTime()).Minutes < 5)
+                if ((DateTime.Now - hostObj.CreatedTime()).TotalMinutes < 5)
                     bSaveObj = true;
 
                 if (bSaveObj)
@@ -2235,8 +2232,9 @@ namespace PelleRa
             SetupCode setupInfo = tfa.GenerateSetupCode(app, account, key, false, 3);
 
             string prefix = "data:image/png;base64,";
-            Image convImage = Image.FromStream(new MemoryStream(Convert.FromBase64String(setupInfo.QrCodeSetupImageUrl.Substring(prefix.Length))));
-            convImage.Save(outPath, System.Drawing.Imaging.ImageFormat.Png);
+            using (MemoryStream pngStream = new MemoryStream(Convert.FromBase64String(setupInfo.QrCodeSetupImageUrl.Substring(prefix.Length))))
+            using (Image convImage = Image.FromStream(pngStream))
+                convImage.Save(outPath, System.Drawing.Imaging.ImageFormat.Png);
 
             ReqRespDNClient.Request req = new ReqRespDNClient.Request();
             string answer = null;

@@ -242,10 +242,11 @@ namespace PelleRa
                                                     // rest of enumeration
                                                     if (ts.TryGetProperty("data", out var dataArray))
                                                     {
-                                                        JsonElement lastDatapoint = dataArray.EnumerateArray().LastOrDefault();
-                                                        // LastOrDefault on an empty data array gives a
+                                                        JsonElement lastDatapoint = dataArray.EnumerateArray().LastOrDefault(
+                                                            p => p.EnumerateObject().Any(f => f.Name != "timeStamp" && f.Value.ValueKind != JsonValueKind.Null));
+                                                        // LastOrDefault with no point carrying a value gives a
                                                         // default JsonElement whose ValueKind is Undefined,
-                                                        // so a timeseries with no points adds nothing.
+                                                        // so such a timeseries adds nothing.
                                                         if (lastDatapoint.ValueKind != JsonValueKind.Undefined)
                                                         {
                                                             // A point without a timeStamp is logged and no entry

@@ -9,13 +9,18 @@ using AWSClients;
 
 namespace Amazon.ResourceGroupsTaggingAPI
 {
-    public class AmazonResourceGroupsTaggingAPIClient
+    public class AmazonResourceGroupsTaggingAPIClient : System.IDisposable
     {
         private readonly AwsHttp http;
 
         public AmazonResourceGroupsTaggingAPIClient(AWSCredentials credentials, RegionEndpoint region)
         {
             http = new AwsHttp(credentials, region, "tagging");
+        }
+
+        // each call makes its own request: nothing is held between calls
+        public void Dispose()
+        {
         }
 
         public GetResourcesResponse GetResources(GetResourcesRequest request)

@@ -1,5 +1,6 @@
 // Stand-in for the EO.Pdf HTML-to-PDF renderer (EO.Pdf.HtmlToPdf and its options, EO.Pdf.Runtime): a plain
-// converter, not a browser engine. It fetches the page (or takes the given HTML), keeps its visible text and writes
+// converter, not a browser engine. It fetches the page (verifying an HTTPS certificate itself unless
+// SSLVerificationMode is None) or takes the given HTML, keeps its visible text and writes
 // a PDF of Options.PageSize holding that text in Helvetica, on as many pages as it needs; no script runs and no
 // image is drawn, so Result.PageImages holds a blank white image per page. It cannot verify any licence key, so it
 // stays unlicensed and stamps an evaluation line into every page it writes.
@@ -10,6 +11,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -120,8 +122,9 @@ namespace EO.Pdf
                     http.CookieContainer.Add(new Cookie(c.Name, c.Value, string.IsNullOrEmpty(c.Path) ? "/" : c.Path,
                         string.IsNullOrEmpty(c.Domain) ? uri.Host : c.Domain));
                 }
-                if (Options.SSLVerificationMode == SSLVerificationMode.None)
-                    http.ServerCertificateValidationCallback = (sender, cert, chain, errors) => true;
+                // the engine checks certificates itself, whatever the process's own callback would accept
+                SSLVerificationMode mode = Options.SSLVerificationMode;
+                http.ServerCertificateValidationCallback = (sender, cert, chain, errors) => mode == SSLVerificationMode.None || errors == SslPolicyErrors.None;
             }
             using (WebResponse response = request.GetResponse())
             {

@@ -105,6 +105,7 @@ namespace PelleRa.Tests
         [Fact]
         public void MetricValuesGiveTheLatestValuePerMetricAndDimension()
         {
+            // Percentage CPU's newest minute has no value yet: its point holds only the timeStamp
             XElement r = MetricValues("azval", "percentage cpu", "Disk Read Bytes|LUN=0", "Disk Read Bytes|LUN=1");
             var vals = r.Element("vals").Elements("e").ToDictionary(e => (string)e.Attribute("k"), e => (string)e);
             Assert.Equal(3, vals.Count);

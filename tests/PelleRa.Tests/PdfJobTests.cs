@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -82,13 +83,14 @@ namespace PelleRa.Tests
         [Theory]
         [InlineData("r.jpg", "", "-DESIRED_WIDTH=960", 960, 480)]            // 10 x 5 inches
         [InlineData("r.png", "?long", "-PAPER_SIZE=2", 1122, 2 * 1588)]  // A3 portrait, 11.69 x 16.54 inches, two pages
+        [InlineData("R.PNG", "", "", 816, 1056)]                         // Letter; the extension in capitals
         public void ImageIsThePagesSizeAt96DpiAndTheInterimPdfIsGone(string file, string query, string options, int width, int height)
         {
             Assert.Equal(0u, Pdf(query, file, options));
 
             using (Image img = Image.FromFile(Path.Combine(m_dir, file)))
                 Assert.Equal(new Size(width, height), img.Size);
-            Assert.False(File.Exists(Path.Combine(m_dir, "r.pdf")));
+            Assert.False(File.Exists(Path.Combine(m_dir, Path.ChangeExtension(file, ".pdf"))));
         }
 
         [Fact]
@@ -99,6 +101,52 @@ namespace PelleRa.Tests
 
             Assert.Equal(File.ReadAllBytes(Path.Combine(m_dir, "first.pdf")), File.ReadAllBytes(Path.Combine(m_dir, "second.pdf")));
             Assert.Single(m_cookies);  // the page was fetched once
+        }
+
+        [Fact]
+        public void HttpsPageWhoseCertificateDoesNotVerifyIsRefused()
+        {
+            // openssl's test server, with a certificate of its own making as an interceptor would show
+            File.WriteAllText(Path.Combine(m_dir, "page.html"), "<html><body>Status page</body></html>");
+            Openssl("req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 -keyout key.pem -out cert.pem").WaitForExit();
+            string url = string.Format("https://127.0.0.1:{0}/page.html", CentralServer.FreePort());
+            using (Process server = Openssl("s_server -quiet -WWW -accept " + new Uri(url).Port + " -cert cert.pem -key key.pem"))
+            {
+                try
+                {
+                    // the page is served: only its certificate stands in the way
+                    for (int i = 0; !Served(url); i++, Thread.Sleep(100))
+                        Assert.True(i < 50, "openssl s_server did not answer");
+
+                    string file = Path.Combine(m_dir, "r.pdf");
+                    Assert.Equal(0x80000008u, m_fx.Host.Run(string.Format("PDF|-URL={0} -FILEOUT={1} -CONV_DELAY=0", url, file), 30));
+                    Assert.False(File.Exists(file));
+                }
+                finally
+                {
+                    server.Kill();
+                }
+            }
+        }
+
+        private Process Openssl(string args)
+        {
+            return Process.Start(new ProcessStartInfo("openssl", args) { WorkingDirectory = m_dir, UseShellExecute = false, RedirectStandardError = true });
+        }
+
+        private static bool Served(string url)
+        {
+            HttpWebRequest probe = (HttpWebRequest)WebRequest.Create(url);
+            probe.ServerCertificateValidationCallback = (sender, cert, chain, errors) => true;
+            try
+            {
+                using (probe.GetResponse())
+                    return true;
+            }
+            catch (WebException)
+            {
+                return false;
+            }
         }
 
         [Fact]

@@ -46,6 +46,8 @@ namespace PelleRa.Tests
         {
             Totp totp = new Totp(Encoding.UTF8.GetBytes("secret123"));
             Assert.Equal(1u, m_fx.Host.Run("2FAVERIFY|-KEY=secret123 -PIN=" + totp.ComputeTotp()));
+            // a one-character value and two spaces between the arguments
+            Assert.Equal(1u, m_fx.Host.Run("2FAVERIFY|--KEY k  -PIN=" + new Totp(Encoding.UTF8.GetBytes("k")).ComputeTotp()));
 
             // a pin of none of the steps the check allows (the current one and one either side)
             string[] near = new[] { -30, 0, 30 }.Select(s => totp.ComputeTotp(DateTime.UtcNow.AddSeconds(s))).ToArray();
