@@ -97,7 +97,7 @@ namespace VMWareClient
 
         private PropertyFilterSpec GetDatastoreQuery(ManagedObjectReference dsMor)
         {
-            var pSpec = new PropertySpec { all = true, pathSet = new[] { "summary" }, type = "Datastore" };
+            var pSpec = new PropertySpec { all = false, pathSet = new[] { "summary" }, type = "Datastore" };
             var propertySpecs = new[] { pSpec };
             var osPec = new ObjectSpec { obj = dsMor, skip = true };
             var objSpec = new[] { osPec };
@@ -155,7 +155,7 @@ namespace VMWareClient
             try
             {
                 var traversalSpec = GetHostSystemTraversalSpec();
-                var pSpec = new PropertySpec { all = true, pathSet = propertyArray, type = "HostSystem" };
+                var pSpec = new PropertySpec { all = false, pathSet = propertyArray, type = "HostSystem" };
                 var propertySpecs = new[] { pSpec };
                 var osPec = new ObjectSpec { obj = _sic.rootFolder, skip = true, selectSet = new SelectionSpec[] { traversalSpec } };
                 var objSpec = new[] { osPec };
@@ -230,7 +230,10 @@ namespace VMWareClient
                 log += string.Format("\r\nQueryVariableHostInformation exception: {0} - {1}", ex.Message, ex.StackTrace);
                 if (ex.Message == "The operation has timed out")
                     throw new TimeoutException();
+                throw;
             }
+            if (objContentArry == null)
+                throw new InvalidOperationException("QueryVariableHostInformation got null properties");
 
             PopulateVariableHostInformation(objContentArry[0], ref log);
 
@@ -263,7 +266,10 @@ namespace VMWareClient
                 log += string.Format("\r\nQueryStaticHostInformation exception: {0} {1}", ex.Message, ex.StackTrace);
                 if (ex.Message == "The operation has timed out")
                     throw new TimeoutException();
+                throw;
             }
+            if (objContentArry == null)
+                throw new InvalidOperationException("QueryStaticHostInformation got null properties");
 
             PopulateStaticHostInformation(objContentArry[0], ref log);
             lastStaticHostQueryTime = DateTime.Now;
@@ -390,9 +396,10 @@ namespace VMWareClient
                 log += string.Format("\r\nQueryVirtualMachineInformation exception: {0} {1}", ex.Message, ex.StackTrace);
                 if (ex.Message == "The operation has timed out")
                     throw new TimeoutException();
+                throw;
             }
 
-            PopulateVirtualMachineInformation(objContentArry, ref log);
+            PopulateVirtualMachineInformation(objContentArry ?? new ObjectContent[0], ref log);
         }
 
         public int SecondsSinceLastVMListRetrieval()
@@ -529,7 +536,7 @@ namespace VMWareClient
                 };
                 var propertySpecs = new PropertySpec[vmProperties.Length];
                 for (var i = 0; i < vmProperties.Length; i++)
-                    propertySpecs[i] = new PropertySpec { all = true, pathSet = new[] { "name", vmProperties[i] }, type = "VirtualMachine" };
+                    propertySpecs[i] = new PropertySpec { all = false, pathSet = new[] { "name", vmProperties[i] }, type = "VirtualMachine" };
                 var osPec = new ObjectSpec { obj = _sic.rootFolder, skip = true, selectSet = new SelectionSpec[] { traversalSpec } };
                 var objSpec = new[] { osPec };
                 var pfSpec = new PropertyFilterSpec { propSet = propertySpecs, objectSet = objSpec };
@@ -1038,13 +1045,13 @@ namespace VMWareClient
             if (_service != null)
                 Disconnect();
 
-            _service = new VimService
+            _service = new HostVimService
             {
                 Url = "https://" + Server + "/sdk",
                 CookieContainer = new System.Net.CookieContainer(),
-                Timeout = 90000
+                Timeout = 90000,
+                CertificateValidation = CertificateValidation
             };
-            System.Net.ServicePointManager.ServerCertificateValidationCallback = CertificateValidation;
 
             _svcRef = new ManagedObjectReference { type = "ServiceInstance", Value = "ServiceInstance" };
             try
@@ -1073,7 +1080,7 @@ namespace VMWareClient
                 _password = "";
                 log += string.Format("\r\nLogin exception.  Username={0}, PWLen={1}, Exception={2}\r\n{3}\r\n{4}", username, password.Length,
                     ex.Message, ex.Detail, ex.StackTrace);
-                if (ex.Detail.FirstChild.Name == "InvalidLoginFault")
+                if (ex.Detail?.FirstChild?.Name == "InvalidLoginFault")
                     throw new AuthenticationException("Username or password incorrect.");
             }
             catch (Exception ex)
@@ -1133,15 +1140,30 @@ namespace VMWareClient
         {
             if (_service != null)
             {
+                Logout();
                 _service.Dispose();
                 _service = null;
                 _sic = null;
+                _svcRef = null;
             }
         }
 
         private bool CertificateValidation(Object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
         {
             return errors == SslPolicyErrors.None || IgnoreCertificateErrors;
+        }
+
+        // The host's own requests take its certificate check; the process's other connections keep theirs.
+        private class HostVimService : VimService
+        {
+            public RemoteCertificateValidationCallback CertificateValidation;
+
+            protected override System.Net.WebRequest GetWebRequest(Uri uri)
+            {
+                var request = (System.Net.HttpWebRequest)base.GetWebRequest(uri);
+                request.ServerCertificateValidationCallback = CertificateValidation;
+                return request;
+            }
         }
 
         private ObjectContent[] RetrieveProperties(PropertyFilterSpec[] propertyFilterSpecs)

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Security.Authentication;
 using VMWareClient;
 using Xunit;
@@ -116,6 +117,24 @@ namespace PelleRa.Tests
             host.Connect();
             Assert.Throws<AuthenticationException>(() => host.Login("root", "wrong", ref log));
             Assert.Equal(ConnectionState.Connected, host.ConnectionState);
+        }
+
+        [Fact]
+        public void DisconnectAfterLoginRefusesFurtherQueries()
+        {
+            var host = LoggedIn();
+            string log = "";
+            host.Disconnect();
+            Assert.Equal(ConnectionState.Disconnected, host.ConnectionState);
+            Assert.Throws<InvalidOperationException>(() => host.QueryStaticHostInformation(ref log));
+        }
+
+        [Fact]
+        public void ConnectLeavesTheProcesssCertificateCheckAsItWas()
+        {
+            RemoteCertificateValidationCallback before = ServicePointManager.ServerCertificateValidationCallback;
+            new VMWareHost(Server) { IgnoreCertificateErrors = true }.Connect();
+            Assert.Same(before, ServicePointManager.ServerCertificateValidationCallback);
         }
 
         [Fact]
