@@ -384,8 +384,9 @@ namespace GARTAZO
                                                     returnValues += string.Format("<v{0}>{1}</v{0}>", i - offset, value);
                                                 }
                                             }
-                                            catch (Exception)
+                                            catch (Exception eMethod)
                                             {
+                                                AppendException2(eMethod, string.Format("Calling method {0}:{1}.  {2}", objPath, methodName, processUserSpecifiedUser), ref errNum, ref result);
                                             }
                                         }
                                         // The record key is the whole "name:count:..." string, not
@@ -511,7 +512,8 @@ namespace GARTAZO
                     // method if TestConnection returns false or throws an exception
                     try
                     {
-                        // Connect to WS-Man with the session options
+                        // Connect to WS-Man with the session options; the session of a failed attempt is let go
+                        session?.Dispose();
                         session = CimSession.Create(computer, options);
 
                         // Validate session
@@ -566,6 +568,7 @@ namespace GARTAZO
                     }
 
                     AppendException2(connException, excMsg, ref errNum, ref result);
+                    session?.Dispose();
                     retVal = result.ToString();
                     // The method returns false only when no session could be made. Once a session
                     // exists, every later error is written into retVal and the method returns
@@ -730,6 +733,7 @@ namespace GARTAZO
                         }
                     }
                 }
+                session.Dispose();
             }
             catch (Exception e)
             {
