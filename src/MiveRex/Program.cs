@@ -312,11 +312,11 @@ namespace MiveRex
               case ' ':
               case '\t':
                 if ( !inQuote )
-                  if ( current > ( lastCut + 1 ) )
-                  {
+                {
+                  if ( current > lastCut )
                     tokens.Add( param.Substring( lastCut, current - lastCut ) );
-                    lastCut = current + 1;
-                  }
+                  lastCut = current + 1;
+                }
                 break;
               default:
                 break;
@@ -325,7 +325,7 @@ namespace MiveRex
           }
 
           //catch trailing parameter
-          if ( current > ( lastCut + 1 ) )
+          if ( current > lastCut )
             tokens.Add( param.Substring( lastCut, current - lastCut ) );
 
 
@@ -662,6 +662,7 @@ namespace MiveRex
       string infoMode = "{not set}";
       string errMessages = string.Empty;
       string breadCrumbs = string.Empty;
+      VMWareHost vmwHost = null;
 
       try
       {        
@@ -671,7 +672,7 @@ namespace MiveRex
         ReqRespDNClient.Request.RecordErrMsg( string.Format( "HandleGetESXInfo - INFO:{0}  SERVER:{1}", infoMode, esxHost ), "" );
         if ( infoMode == "CONNECT" )
         {
-          VMWareHost vmwHost = new VMWareHost( esxHost );
+          vmwHost = new VMWareHost( esxHost );
           vmwHost.AutomaticallyRefreshStaleConnection = true;
           vmwHost.IgnoreCertificateErrors = true;
           
@@ -705,7 +706,7 @@ namespace MiveRex
           UInt32 instanceID = Convert.ToUInt32( cmdLine["CID"] );
           esxUser = cmdLine["USER"];
           String esxPW = cmdLine["PW"];
-          VMWareHost vmwHost = null;
+          vmwHost = null;
           if ( infoMode != "AUTH" )
           {
             lock ( m_esxHostMap )
@@ -870,6 +871,9 @@ namespace MiveRex
         exMsg = string.Format( "Failed while querying ESX server {0} for user {1}. {2} {3}", esxHost, esxUser, infoMode, ex.Message );
         archive.WriteToArchive( "ERRINFO", exMsg );
         returnValue = 5;
+        // the connection taken from the cache (or made) for this query goes back to neither
+        if ( null != vmwHost )
+          vmwHost.Disconnect();
       }
 
       if ( null != capID && 0 != capID.Length )
@@ -1005,16 +1009,13 @@ namespace MiveRex
         webReq.KeepAlive = false;
         webReq.Timeout = 30000;
         webReq.Method = "GET";
-        WebResponse responseStuff = webReq.GetResponse();
-        Stream dataStream = responseStuff.GetResponseStream();
-        StreamReader sr = new StreamReader( dataStream, Encoding.UTF8 );
-        s = sr.ReadToEnd();
-        sr.Close();
-        dataStream.Close();
-        responseStuff.Close();
+        using ( WebResponse responseStuff = webReq.GetResponse() )
+        using ( StreamReader sr = new StreamReader( responseStuff.GetResponseStream(), Encoding.UTF8 ) )
+          s = sr.ReadToEnd();
       }
-      catch ( System.Exception )
+      catch ( System.Exception e )
       {
+        ReqRespDNClient.Request.RecordErrMsg( "Helper.DownloadPage", String.Format( "Exception: {0}, url={1}", e.Message, url ) );
       }
 
       timeToLoad = System.DateTime.Now - start;
@@ -1151,7 +1152,7 @@ namespace MiveRex
               case 1:
                 {
                   //if http
-                  int i = sUrl.LastIndexOf( '\\' );
+                  int i = sUrl.LastIndexOf( '/' );
                   string url = sUrl.Substring( 0, i + 1 );
                   TimeSpan timeToLoad;
                   string s = DownloadPage( sUrl, out timeToLoad );
@@ -1228,7 +1229,7 @@ namespace MiveRex
               case 1:
                 {
                   //if http
-                  int i = sUrl.LastIndexOf( '\\' );
+                  int i = sUrl.LastIndexOf( '/' );
                   string url = sUrl.Substring( 0, i + 1 );
                   TimeSpan timeToLoad;
                   string s = DownloadPage( sUrl, out timeToLoad );
