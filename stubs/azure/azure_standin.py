@@ -307,10 +307,10 @@ class Handler(http.server.BaseHTTPRequestHandler):
                         t = last - (count - 1 - i) * step
                         vals = [v[i - count + len(v)] for v in lists if i - count + len(v) >= 0]
                         vals = [x for x in vals if x is not None]
-                        point = {"timeStamp": iso(t)}
-                        if vals:  # a minute with no value yet (null in the inventory) has only its timeStamp
-                            point[agg.lower()] = combine(vals, agg)
                         if t >= start:
+                            point = {"timeStamp": iso(t)}
+                            if vals:  # a minute with no value yet (null in the inventory) has only its timeStamp
+                                point[agg.lower()] = combine(vals, agg)
                             ts["data"].append(point)
                 timeseries.append(ts)
             value.append({"id": "%s/providers/Microsoft.Insights/metrics/%s" % (res_id, m["name"]),
