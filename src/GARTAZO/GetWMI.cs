@@ -163,7 +163,7 @@ namespace GARTAZO
         }
 
 
-        private void AppendException2(Exception ex, string location, ref int errNum, ref StringBuilder result)
+        private void AppendException(Exception ex, string location, ref int errNum, ref StringBuilder result)
         {
             // errNum is post-incremented, so errors are numbered ERR0, ERR1 and so on within one
             // call. Every error is both appended to the result and logged.
@@ -258,7 +258,7 @@ namespace GARTAZO
                                 excMsg += string.Format("\r\n\r\nSee https://www.vendor-help.example/help/faqs/common-errors/#0x80070721 for more information.");
                             }
 
-                            AppendException2(eScopeConnect, excMsg, ref errNum, ref result);
+                            AppendException(eScopeConnect, excMsg, ref errNum, ref result);
                             retVal = result.ToString();
                             // Any connect failure aborts the whole request and returns false. The
                             // caller then retries every object over WS-Man, and results already
@@ -288,7 +288,7 @@ namespace GARTAZO
                         }
                         catch (Exception eInit)
                         {
-                            AppendException2(eInit, string.Format("Getting class {0} from path {1}.  {2}", objPath, path, processUserSpecifiedUser), ref errNum, ref result);
+                            AppendException(eInit, string.Format("Getting class {0} from path {1}.  {2}", objPath, path, processUserSpecifiedUser), ref errNum, ref result);
                         }
                     }
                     else if (requestType == "S")
@@ -302,7 +302,7 @@ namespace GARTAZO
                         }
                         catch (Exception eInit)
                         {
-                            AppendException2(eInit, string.Format("Doing search [{0}] from path {1}.  {2}", objPath, path, processUserSpecifiedUser), ref errNum, ref result);
+                            AppendException(eInit, string.Format("Doing search [{0}] from path {1}.  {2}", objPath, path, processUserSpecifiedUser), ref errNum, ref result);
                         }
                     }
 
@@ -386,7 +386,7 @@ namespace GARTAZO
                                             }
                                             catch (Exception eMethod)
                                             {
-                                                AppendException2(eMethod, string.Format("Calling method {0}:{1}.  {2}", objPath, methodName, processUserSpecifiedUser), ref errNum, ref result);
+                                                AppendException(eMethod, string.Format("Calling method {0}:{1}.  {2}", objPath, methodName, processUserSpecifiedUser), ref errNum, ref result);
                                             }
                                         }
                                         // The record key is the whole "name:count:..." string, not
@@ -403,7 +403,7 @@ namespace GARTAZO
                                 }
                                 catch (Exception eVal)
                                 {
-                                    AppendException2(eVal, string.Format("Getting property value {0}:{1}.  {2}", objPath, prop, processUserSpecifiedUser), ref errNum, ref result);
+                                    AppendException(eVal, string.Format("Getting property value {0}:{1}.  {2}", objPath, prop, processUserSpecifiedUser), ref errNum, ref result);
                                 }
                             }
 
@@ -414,7 +414,7 @@ namespace GARTAZO
             }
             catch (Exception e)
             {
-                AppendException2(e, string.Format("Outer catch, Computer={0}, User={1}, CurrentStatement=[{2}].  {3}", computer, domainAndUser, thisStatement, processUserSpecifiedUser), ref errNum, ref result);
+                AppendException(e, string.Format("Outer catch, Computer={0}, User={1}, CurrentStatement=[{2}].  {3}", computer, domainAndUser, thisStatement, processUserSpecifiedUser), ref errNum, ref result);
             }
 
             retVal = result.ToString();
@@ -567,7 +567,7 @@ namespace GARTAZO
                         excMsg += string.Format("\r\n\r\nSee https://www.vendor-help.example/help/faqs/common-errors/#0x80070721 for more information.");
                     }
 
-                    AppendException2(connException, excMsg, ref errNum, ref result);
+                    AppendException(connException, excMsg, ref errNum, ref result);
                     session?.Dispose();
                     retVal = result.ToString();
                     // The method returns false only when no session could be made. Once a session
@@ -618,7 +618,7 @@ namespace GARTAZO
                         }
                         catch (Exception eInit)
                         {
-                            AppendException2(eInit, string.Format("Getting class {0} from path {1} via WS-Man", objPath, path), ref errNum, ref result);
+                            AppendException(eInit, string.Format("Getting class {0} from path {1} via WS-Man", objPath, path), ref errNum, ref result);
                         }
 
                     }
@@ -632,7 +632,7 @@ namespace GARTAZO
                         }
                         catch (Exception eInit)
                         {
-                            AppendException2(eInit, string.Format("Doing search [{0}] from path {1}", objPath, path), ref errNum, ref result);
+                            AppendException(eInit, string.Format("Doing search [{0}] from path {1}", objPath, path), ref errNum, ref result);
                         }
                     }
 
@@ -675,7 +675,7 @@ namespace GARTAZO
                                     }
                                     catch (Exception eVal)
                                     {
-                                        AppendException2(eVal, string.Format("Getting property value {0}:{1} via WS-MAN", objPath, prop), ref errNum, ref result);
+                                        AppendException(eVal, string.Format("Getting property value {0}:{1} via WS-MAN", objPath, prop), ref errNum, ref result);
                                     }
                                 }
 
@@ -719,7 +719,7 @@ namespace GARTAZO
                                         }
                                         catch (Exception eVal)
                                         {
-                                            AppendException2(eVal, string.Format("Getting property value {0}:{1} via WS-MAN", objPath, prop), ref errNum, ref result);
+                                            AppendException(eVal, string.Format("Getting property value {0}:{1} via WS-MAN", objPath, prop), ref errNum, ref result);
                                         }
                                     }
 
@@ -727,7 +727,7 @@ namespace GARTAZO
                                 }
                                 catch (Exception eVal)
                                 {
-                                    AppendException2(eVal, string.Format("Getting property value via WS-MAN for obj:{0}, prefix:{1}", objPath, className), ref errNum, ref result);
+                                    AppendException(eVal, string.Format("Getting property value via WS-MAN for obj:{0}, prefix:{1}", objPath, className), ref errNum, ref result);
                                 }
                             }
                         }
@@ -737,7 +737,7 @@ namespace GARTAZO
             }
             catch (Exception e)
             {
-                AppendException2(e, string.Format("Outer catch, Computer={0}, User={1}, CurrentStatement=[{2}] for WS-MAN", computer, domainAndUser, thisStatement), ref errNum, ref result);
+                AppendException(e, string.Format("Outer catch, Computer={0}, User={1}, CurrentStatement=[{2}] for WS-MAN", computer, domainAndUser, thisStatement), ref errNum, ref result);
             }
 
             retVal = result.ToString();
