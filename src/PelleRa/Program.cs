@@ -184,8 +184,8 @@ namespace PelleRa
                 imgFormat = ImageFormat.Png;
             }
 
-            var uriParts = url + ext;
-            uriParts = uriParts.ToUpper();
+            var reportKey = url + ext;
+            reportKey = reportKey.ToUpper();
 
             ReportStatus repStatus;
             while (true)
@@ -195,9 +195,9 @@ namespace PelleRa
 
                 lock (m_pdfInProgress)
                 {
-                    if (m_pdfInProgress.ContainsKey(uriParts))
+                    if (m_pdfInProgress.ContainsKey(reportKey))
                     {
-                        repStatus = m_pdfInProgress[uriParts];
+                        repStatus = m_pdfInProgress[reportKey];
                     }
                     else
                     {
@@ -205,7 +205,7 @@ namespace PelleRa
                         bStartedByUs = true;
                         repStatus.bInProgress = true;
                         repStatus.outputLocation = outputLocation;
-                        m_pdfInProgress.Add(uriParts, repStatus);
+                        m_pdfInProgress.Add(reportKey, repStatus);
                     }
                 }
 
@@ -235,11 +235,11 @@ namespace PelleRa
 
                     lock (m_pdfInProgress)
                     {
-                        if (m_pdfInProgress.ContainsKey(uriParts))
+                        if (m_pdfInProgress.ContainsKey(reportKey))
                         {
-                            repStatus = m_pdfInProgress[uriParts];
+                            repStatus = m_pdfInProgress[reportKey];
                             if (!repStatus.bInProgress)
-                                m_pdfInProgress.Remove(uriParts);
+                                m_pdfInProgress.Remove(reportKey);
                         }
                     }
                 }
@@ -465,7 +465,7 @@ namespace PelleRa
 
             lock (m_pdfInProgress)
             {
-                m_pdfInProgress[uriParts] = repStatus;
+                m_pdfInProgress[reportKey] = repStatus;
             }
             return retVal;
         }
@@ -514,20 +514,20 @@ namespace PelleRa
         {
             StartShutdown(false);
 
-            Thread doSleep = new Thread(new ThreadStart(() =>
+            Thread logThread = new Thread(new ThreadStart(() =>
             {
                 Request.RecordErrMsgDirect("MiveRex", "Timed out -- trying to shut down");
             }));
-            doSleep.Start();
+            logThread.Start();
         }
 
         static private void forceShutdownTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            Thread doSleep = new Thread(new ThreadStart(() =>
+            Thread logThread = new Thread(new ThreadStart(() =>
             {
                 Request.RecordErrMsgDirect("MiveRex", "Final time out -- forcing shut down");
             }));
-            doSleep.Start();
+            logThread.Start();
 
             StartShutdown(true);
         }
@@ -535,11 +535,11 @@ namespace PelleRa
 
         static private void parentProcess_Exited(object sender, EventArgs e)
         {
-            Thread doSleep = new Thread(new ThreadStart(() =>
+            Thread logThread = new Thread(new ThreadStart(() =>
             {
                 Request.RecordErrMsgDirect("MiveRex", "Parent shutdown -- shutting down NOW");
             }));
-            doSleep.Start();
+            logThread.Start();
 
             StartShutdown(true);
         }
@@ -661,7 +661,7 @@ namespace PelleRa
                 Request.sHostServer = commandLine.OrigArgs[0]; // args[0];
                 Request.sPort = Convert.ToUInt16("0" + commandLine.OrigArgs[1]); // args[1]);
                 uint dataSize = Convert.ToUInt32("0" + commandLine.OrigArgs[2]); // args[2]);
-                string guiPrimaryKey = commandLine.OrigArgs[3]; // args[3];
+                string mapName = commandLine.OrigArgs[3]; // args[3];
                 string readyEvent = commandLine.OrigArgs[4]; // args[4];
                 string doneEvent = commandLine.OrigArgs[5]; // args[5];
                 string shutdownNotification = commandLine.OrigArgs[6]; // args[6];
@@ -768,7 +768,7 @@ namespace PelleRa
 
 
 
-                m_mmf.Open(guiPrimaryKey);
+                m_mmf.Open(mapName);
 
                 m_dataStream = m_mmf.MapView(MapAccess.FileMapAllAccess, 0, dataSize);
 
@@ -881,10 +881,10 @@ namespace PelleRa
                                 continue;
                             }
 
-                            string[] isKeyed = request.Split('|');
-                            if (isKeyed.Length > 1)
+                            string[] keyParts = request.Split('|');
+                            if (keyParts.Length > 1)
                             {
-                                uint keyID = Convert.ToUInt32("0" + isKeyed[1]);
+                                uint keyID = Convert.ToUInt32("0" + keyParts[1]);
 
                                 lock (m_returnValues)
                                 {
@@ -1021,22 +1021,22 @@ namespace PelleRa
                 origCmd = cmd;
                 try
                 {
-                    // first read the command then the server name
+                    // first read the command then its arguments
                     int index = cmd.IndexOf('|');
-                    string[] cmdAndserver = new string[2];
-                    cmdAndserver[0] = cmd.Substring(0, index);
-                    cmdAndserver[1] = cmd.Substring(index + 1, cmd.Length - (index + 1));
+                    string[] cmdAndArgs = new string[2];
+                    cmdAndArgs[0] = cmd.Substring(0, index);
+                    cmdAndArgs[1] = cmd.Substring(index + 1, cmd.Length - (index + 1));
 
                     List<string> argSet = new List<string>();
 
                     int iargStart = 0;
                     bool IsInQuotes = false;
-                    int len = cmdAndserver[1].Length;
+                    int len = cmdAndArgs[1].Length;
 
                     int i = 0;
                     for (; i != len; i++)
                     {
-                        switch (cmdAndserver[1][i])
+                        switch (cmdAndArgs[1][i])
                         {
                             case '\t':
                             case ' ':
@@ -1044,7 +1044,7 @@ namespace PelleRa
                                 if (IsInQuotes)
                                     break;
                                 else if (i > iargStart)
-                                    argSet.Add(cmdAndserver[1].Substring(iargStart, i - iargStart));
+                                    argSet.Add(cmdAndArgs[1].Substring(iargStart, i - iargStart));
                                 iargStart = i + 1;
                                 break;
                             case '"':
@@ -1055,16 +1055,16 @@ namespace PelleRa
 
                     if (i > iargStart)
                     {
-                        argSet.Add(cmdAndserver[1].Substring(iargStart, i - iargStart));
+                        argSet.Add(cmdAndArgs[1].Substring(iargStart, i - iargStart));
                     }
 
                     CommandLine.Utility.Arguments commandLine = new CommandLine.Utility.Arguments(argSet.ToArray());
-                    Request.RecordErrMsg("Helper.ProcessReq Start", String.Format("{0}, retKey:{1}", cmdAndserver[0], cp.returnCodeKey));
+                    Request.RecordErrMsg("Helper.ProcessReq Start", String.Format("{0}, retKey:{1}", cmdAndArgs[0], cp.returnCodeKey));
 
                     uint ret = 0;
 
 
-                    switch (cmdAndserver[0])
+                    switch (cmdAndArgs[0])
                     {
                         case "ESX_VERIFY":
                             {
@@ -1210,7 +1210,7 @@ namespace PelleRa
 
                         default:
                             {
-                                Request.RecordErrMsg("MiveRex:ProcessReq", String.Format("Unrecognized command: {0} from string {1}", cmdAndserver[0], cmd));
+                                Request.RecordErrMsg("MiveRex:ProcessReq", String.Format("Unrecognized command: {0} from string {1}", cmdAndArgs[0], cmd));
                                 ret = uint.MaxValue - 3; // test failure status
                                 break;
                             }
@@ -1233,7 +1233,7 @@ namespace PelleRa
                     }
 
 
-                    Request.RecordErrMsg("Helper.ProcessReq Finished", String.Format("{0}, retKey:{1}, retVal:{2}, time:{3}ms, cpu:{4}%", cmdAndserver[0], cp.returnCodeKey, ret, sw.ElapsedMilliseconds, cpuPct.ToString("F1")));
+                    Request.RecordErrMsg("Helper.ProcessReq Finished", String.Format("{0}, retKey:{1}, retVal:{2}, time:{3}ms, cpu:{4}%", cmdAndArgs[0], cp.returnCodeKey, ret, sw.ElapsedMilliseconds, cpuPct.ToString("F1")));
                 }
                 catch (Exception exp)
                 {
@@ -1438,7 +1438,7 @@ namespace PelleRa
                 errInfo = msg;
 
                 // important - we MUST do this so that the processing catch 
-                retCode = (uint)(5); // error 0x80000008
+                retCode = 5; // error 0x80000008
             }
 
 
@@ -1505,19 +1505,19 @@ namespace PelleRa
 
 
                 ReqRespDNClient.Request req = new ReqRespDNClient.Request();
-                string whoKnows = "";
-                ReqRespDNClient.Request.rrCode whatKnows = ReqRespDNClient.Request.rrCode.S_SUCCESS;
-                bool success = req.SendRequest(RID_DATA_EXCHANGE_GET, String.Format("<DEXID>{0}</DEXID>", dexID), ref whoKnows, ref whatKnows, true, "HandleGetESXPerfCounterVals");
+                string dexData = "";
+                ReqRespDNClient.Request.rrCode dexCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
+                bool success = req.SendRequest(RID_DATA_EXCHANGE_GET, String.Format("<DEXID>{0}</DEXID>", dexID), ref dexData, ref dexCode, true, "HandleGetESXPerfCounterVals");
 
-                string[] rows = whoKnows.Split('\n');
+                string[] rows = dexData.Split('\n');
 
                 if (rows.Length >= 2)
                 {
                     string[] vmnames = rows[0].Split(',');
-                    string[] countrs = rows[1].Split(',');
+                    string[] counters = rows[1].Split(',');
 
 
-                    List<VMWareClient.VMPerformanceCounterValue> perfs = hostObj.GetVMCounterValues(vmnames, countrs, ref errInfo);
+                    List<VMWareClient.VMPerformanceCounterValue> perfs = hostObj.GetVMCounterValues(vmnames, counters, ref errInfo);
                     archive.WriteToArchive("count", perfs.Count);
                     int i = 0;
 
@@ -1549,12 +1549,12 @@ namespace PelleRa
             catch (Exception exp)
             {
                 Request.RecordException(string.Format("HandleGetESXPerfCounterVals - outer catch"), exp, string.Format("pos: {0}", debugPos));
-                archive.WriteToArchive("ERRID", (uint)(3));
+                archive.WriteToArchive("ERRID", 3u);
                 msg = string.Format("Failed while querying ESX server {0} for user {1}. {2}", targetCompName, userName, exp.Message);
                 archive.WriteToArchive("ERRINFO", msg);
 
                 // important - we MUST do this so that the processing catch 
-                retCode = (uint)(5); // error 0x80000008
+                retCode = 5; // error 0x80000008
             }
 
 
@@ -1569,7 +1569,7 @@ namespace PelleRa
             }
             else
             {
-                retCode = (uint)(6); // error 0x80000009
+                retCode = 6; // error 0x80000009
             }
 
 
@@ -1634,7 +1634,7 @@ namespace PelleRa
 
 
 
-                if(hostObj.SecondsSinceLastVMListRetrieval() > RID_CLIENT_LOGIN || hostObj._listVMs.Count == 0)
+                if(hostObj.SecondsSinceLastVMListRetrieval() > 30 || hostObj._listVMs.Count == 0)
                 {
                     debugPos = "before QueryVirtualMachineInformation";
                     hostObj.QueryVirtualMachineInformation(ref debugPos);
@@ -1713,12 +1713,12 @@ namespace PelleRa
             catch (Exception exp)
             {
                 Request.RecordException(string.Format("HandleGetESXPerfCounterDefs - outer catch"), exp, string.Format("pos: {0}", debugPos));
-                archive.WriteToArchive("ERRID", (uint)(3));
+                archive.WriteToArchive("ERRID", 3u);
                 msg = string.Format("Failed while querying ESX server {0} for user {1}. {2}", targetCompName, userName, exp.Message);
                 archive.WriteToArchive("ERRINFO", msg);
 
                 // important - we MUST do this so that the processing catch 
-                retCode = (uint)(5); // error 0x80000008
+                retCode = 5; // error 0x80000008
             }
 
 
@@ -1733,7 +1733,7 @@ namespace PelleRa
             }
             else
             {
-                retCode = (uint)(6); // error 0x80000009
+                retCode = 6; // error 0x80000009
             }
 
 
@@ -1898,8 +1898,8 @@ namespace PelleRa
                             bool bWriteIt = true;
                             if (status.m_name != null)
                             {
-                                string lowerStr = status.m_name.ToUpper();
-                                if (lowerStr.Contains("UNCONFIGURED DISK") && lowerStr.Contains("DISK ERROR"))
+                                string upperStr = status.m_name.ToUpper();
+                                if (upperStr.Contains("UNCONFIGURED DISK") && upperStr.Contains("DISK ERROR"))
                                     bWriteIt = false;
                             }
 
@@ -1916,8 +1916,8 @@ namespace PelleRa
                             bool bWriteIt = true;
                             if (status.m_name != null)
                             {
-                                string lowerStr = status.m_name.ToUpper();
-                                if (lowerStr.Contains("UNCONFIGURED DISK") && lowerStr.Contains("DISK ERROR"))
+                                string upperStr = status.m_name.ToUpper();
+                                if (upperStr.Contains("UNCONFIGURED DISK") && upperStr.Contains("DISK ERROR"))
                                     bWriteIt = false;
                             }
 
@@ -1997,12 +1997,12 @@ namespace PelleRa
             catch(Exception exp)
             {
                 Request.RecordException(string.Format("HandleGetFullESXInfo - outer catch"), exp, string.Format("pos: {0}", debugPos));
-                archive.WriteToArchive("ERRID", (uint)(3));
+                archive.WriteToArchive("ERRID", 3u);
                 msg = string.Format("Failed while querying ESX server {0} for user {1}. {2}", targetCompName, userName, exp.Message);
                 archive.WriteToArchive("ERRINFO", msg);
 
                 // important - we MUST do this so that the processing catch 
-                retCode = (uint)(5); // error 0x80000008
+                retCode = 5; // error 0x80000008
             }
 
 
@@ -2017,7 +2017,7 @@ namespace PelleRa
             }
             else
             {
-                retCode = (uint)(6); // error 0x80000009
+                retCode = 6; // error 0x80000009
             }
 
 
@@ -2078,12 +2078,12 @@ namespace PelleRa
                     {
                         Request.RecordException(string.Format("HandleESXVerify - test connect"), exp);
 
-                        archive.WriteToArchive("ERRID", (uint)(1));
+                        archive.WriteToArchive("ERRID", 1u);
                         string estr = string.Format("Failed to make ESX connection to {1}.  {0}", exp.Message, targetCompName);
                         archive.WriteToArchive("ERRINFO", estr);
                     }
 
-                    archive.WriteToArchive("RES", res ? (uint)(1) : (uint)(0));
+                    archive.WriteToArchive("RES", res ? 1u : 0u);
                     Request.RecordErrMsg("HandleESXVerify - CONNECT result", res ? "Success" : "Failed");
 
 
@@ -2123,7 +2123,7 @@ namespace PelleRa
                         Request.RecordException(string.Format("HandleESXVerify - connect"), exp, string.Format("target: {0}", targetCompName));
 
  
-                        archive.WriteToArchive("ERRID", (uint)(1));
+                        archive.WriteToArchive("ERRID", 1u);
                         string estr = string.Format("Failed to make ESX connection to {1}.  {0}", exp.Message, targetCompName);
                         archive.WriteToArchive("ERRINFO", estr);
 
@@ -2149,7 +2149,7 @@ namespace PelleRa
                             Request.RecordException(string.Format("HandleESXVerify - login[2]"), exp, string.Format("user: {0}", userName));
                             LogAndClear("HandleESXVerify - Login Exception", ref msg);
 
-                            archive.WriteToArchive("ERRID", (uint)(2));
+                            archive.WriteToArchive("ERRID", 2u);
                             string estr = string.Format("Failed to login to ESX server {1} as {2}. {0}", exp.Message, targetCompName, userName);
                             archive.WriteToArchive("ERRINFO", estr);
 
@@ -2166,7 +2166,7 @@ namespace PelleRa
                     {
                         // if bDoLogin is true at this point, the login was a success and now the SOAP interface works too
                         // (the login is now accepted as a proxy for SOAP functionality based on testing not accounting for SOAP issues in test results) 
-                        archive.WriteToArchive("ERRID", (uint)(0));
+                        archive.WriteToArchive("ERRID", 0u);
                         archive.WriteToArchive("ERRINFO", "OK");
 
                         hostObj.Logout();
@@ -2181,12 +2181,12 @@ namespace PelleRa
             {
                 Request.RecordException(string.Format("HandleESXVerify - outer catch[2]"), exp, string.Format("pos: {0}, infoType: {1}", debugPos, infoType));
 
-                archive.WriteToArchive("ERRID", (uint)(3));
+                archive.WriteToArchive("ERRID", 3u);
                 msg = string.Format("Failed while querying ESX server {0} for user {1}. {2} {3}", targetCompName, userName, infoType, exp.Message);
                 archive.WriteToArchive("ERRINFO", msg);
 
                 // important - we MUST do this so that the processing catch 
-                retCode = (uint)(5); // error 0x80000008
+                retCode = 5; // error 0x80000008
             }
 
 
@@ -2201,7 +2201,7 @@ namespace PelleRa
             }
             else
             {
-                retCode = (uint)(6); // error 0x80000009
+                retCode = 6; // error 0x80000009
             }
 
 
