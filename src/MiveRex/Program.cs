@@ -537,7 +537,7 @@ namespace MiveRex
           archive.WriteToArchive( "_cpuThreadCount", vmwHost.CpuThreadCount.HasValue ? vmwHost.CpuThreadCount.Value : -1 );
           archive.WriteToArchive( "_nicCount", vmwHost.NicCount.HasValue ? vmwHost.NicCount.Value : -1 );
           archive.WriteToArchive( "_biosVersion", vmwHost.BiosVersion == null ? "" : vmwHost.BiosVersion );
-          archive.WriteToArchive( "_biosRreleaseDate", vmwHost.BiosRreleaseDate.HasValue ? string.Format( "{0:D4}-{1:D2}-{2:D2}T{3:D2}:{4:D2}:{5:D2}", vmwHost.BiosRreleaseDate.Value.Year, vmwHost.BiosRreleaseDate.Value.Month, vmwHost.BiosRreleaseDate.Value.Day, vmwHost.BiosRreleaseDate.Value.Hour, vmwHost.BiosRreleaseDate.Value.Minute, vmwHost.BiosRreleaseDate.Value.Second ) : "" );
+          archive.WriteToArchive( "_biosRreleaseDate", vmwHost.BiosReleaseDate.HasValue ? string.Format( "{0:D4}-{1:D2}-{2:D2}T{3:D2}:{4:D2}:{5:D2}", vmwHost.BiosReleaseDate.Value.Year, vmwHost.BiosReleaseDate.Value.Month, vmwHost.BiosReleaseDate.Value.Day, vmwHost.BiosReleaseDate.Value.Hour, vmwHost.BiosReleaseDate.Value.Minute, vmwHost.BiosReleaseDate.Value.Second ) : "" );
           archive.WriteToArchive( "_bootTimeUTC", vmwHost.BootTimeUTC.HasValue ? string.Format( "{0:D4}-{1:D2}-{2:D2}T{3:D2}:{4:D2}:{5:D2}", vmwHost.BootTimeUTC.Value.Year, vmwHost.BootTimeUTC.Value.Month, vmwHost.BootTimeUTC.Value.Day, vmwHost.BootTimeUTC.Value.Hour, vmwHost.BootTimeUTC.Value.Minute, vmwHost.BootTimeUTC.Value.Second ) : "" );
           archive.WriteToArchive( "_powerState", vmwHost.PowerState == null ? "" : vmwHost.PowerState );
 

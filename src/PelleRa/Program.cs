@@ -1835,14 +1835,14 @@ namespace PelleRa
                     archive.WriteToArchive("_cpuThreadCount", (int)(hostObj.CpuThreadCount == null ? -1 : hostObj.CpuThreadCount));
                     archive.WriteToArchive("_nicCount", (int)(hostObj.NicCount == null ? -1 : hostObj.NicCount));
                     archive.WriteToArchive("_biosVersion", (hostObj.BiosVersion == null) ? "" : hostObj.BiosVersion);
-                    archive.WriteToArchive("_biosRreleaseDate", (hostObj.BiosRreleaseDate == null) ? "" :
+                    archive.WriteToArchive("_biosRreleaseDate", (hostObj.BiosReleaseDate == null) ? "" :
                         string.Format("{0:D4}-{1:D2}-{2:D2}T{3:D2}:{4:D2}:{5:D2}", new object[]{
-                            hostObj.BiosRreleaseDate.Value.Year,
-                            hostObj.BiosRreleaseDate.Value.Month,
-                            hostObj.BiosRreleaseDate.Value.Day,
-                            hostObj.BiosRreleaseDate.Value.Hour,
-                            hostObj.BiosRreleaseDate.Value.Minute,
-                            hostObj.BiosRreleaseDate.Value.Second
+                            hostObj.BiosReleaseDate.Value.Year,
+                            hostObj.BiosReleaseDate.Value.Month,
+                            hostObj.BiosReleaseDate.Value.Day,
+                            hostObj.BiosReleaseDate.Value.Hour,
+                            hostObj.BiosReleaseDate.Value.Minute,
+                            hostObj.BiosReleaseDate.Value.Second
                     }));
                     archive.WriteToArchive("_bootTimeUTC", (hostObj.BootTimeUTC == null) ? "" :
                         string.Format("{0:D4}-{1:D2}-{2:D2}T{3:D2}:{4:D2}:{5:D2}", new object[]{

@@ -50,7 +50,7 @@ namespace VMWareClient
         short? _cpuThreadCount;
         int? _nicCount;
         string _biosVersion;
-        DateTime? _biosRreleaseDate;
+        DateTime? _biosReleaseDate;
         DateTime? _bootTimeUTC;
         private const string _powerUnknown = "Unknown";
         public List<VMwareDatastore> _listDatastores = new List<VMwareDatastore>();
@@ -99,8 +99,8 @@ namespace VMWareClient
         {
             var pSpec = new PropertySpec { all = false, pathSet = new[] { "summary" }, type = "Datastore" };
             var propertySpecs = new[] { pSpec };
-            var osPec = new ObjectSpec { obj = dsMor, skip = true };
-            var objSpec = new[] { osPec };
+            var objectSpec = new ObjectSpec { obj = dsMor, skip = true };
+            var objSpec = new[] { objectSpec };
             var pfSpec = new PropertyFilterSpec { propSet = propertySpecs, objectSet = objSpec };
             return pfSpec;
         }
@@ -108,7 +108,6 @@ namespace VMWareClient
         private List<VMwareDatastore> GetDatastoreInformation(DynamicProperty dynamicProperty, String hostName, ref string log)
         {
             var dsMors = dynamicProperty.val as ManagedObjectReference[];
-            var reterval = new VMwareDatastore[dsMors.Length];
             var retsList = new List<VMwareDatastore>();
             foreach (var mRef in dsMors)
             {
@@ -121,18 +120,18 @@ namespace VMWareClient
                 {
                 }
                 var pfSpec = GetDatastoreQuery(dsMor);
-                ObjectContent[] objContentArry = null;
+                ObjectContent[] objContentArray = null;
                 try
                 {
-                    objContentArry = RetrieveProperties(new[] { pfSpec });
-                    if (objContentArry == null)
+                    objContentArray = RetrieveProperties(new[] { pfSpec });
+                    if (objContentArray == null)
                         log += string.Format("\r\nGetDatastoreInformation got null properties for {0}", hostName);
                     else
                     {
-                        log += string.Format("\r\nGetDatastoreInformation got {0} stores for {1}.  ", objContentArry.Length, hostName);
-                        for (var i = 0; i < objContentArry.Length; i++)
+                        log += string.Format("\r\nGetDatastoreInformation got {0} stores for {1}.  ", objContentArray.Length, hostName);
+                        for (var i = 0; i < objContentArray.Length; i++)
                         {
-                            var ds = objContentArry[i].propSet[0].val as DatastoreSummary;
+                            var ds = objContentArray[i].propSet[0].val as DatastoreSummary;
                             retsList.Add(new VMwareDatastore() { m_capacity = ds.capacity, m_name = ds.name, m_freeSpace = ds.freeSpace, m_host =hostName });
                             log += ds.name;
                             log += string.Format(" {0}/{1}, ", ds.freeSpace, ds.capacity);
@@ -157,8 +156,8 @@ namespace VMWareClient
                 var traversalSpec = GetHostSystemTraversalSpec();
                 var pSpec = new PropertySpec { all = false, pathSet = propertyArray, type = "HostSystem" };
                 var propertySpecs = new[] { pSpec };
-                var osPec = new ObjectSpec { obj = _sic.rootFolder, skip = true, selectSet = new SelectionSpec[] { traversalSpec } };
-                var objSpec = new[] { osPec };
+                var objectSpec = new ObjectSpec { obj = _sic.rootFolder, skip = true, selectSet = new SelectionSpec[] { traversalSpec } };
+                var objSpec = new[] { objectSpec };
                 var pfSpec = new PropertyFilterSpec { propSet = propertySpecs, objectSet = objSpec };
                 return pfSpec;
             }
@@ -217,12 +216,12 @@ namespace VMWareClient
             QueryCheck(ref log);
 
             var pfSpec = GetHostQuery(VariableHostProperties);
-            ObjectContent[] objContentArry = null;
+            ObjectContent[] objContentArray = null;
 
             try
             {
-                objContentArry = RetrieveProperties(new[] { pfSpec });
-                if (objContentArry == null)
+                objContentArray = RetrieveProperties(new[] { pfSpec });
+                if (objContentArray == null)
                     log += "\r\nQueryVariableHostInformation got null properties";
             }
             catch (System.Net.WebException ex)
@@ -232,10 +231,10 @@ namespace VMWareClient
                     throw new TimeoutException();
                 throw;
             }
-            if (objContentArry == null)
+            if (objContentArray == null)
                 throw new InvalidOperationException("QueryVariableHostInformation got null properties");
 
-            PopulateVariableHostInformation(objContentArry[0], ref log);
+            PopulateVariableHostInformation(objContentArray[0], ref log);
 
             lastVariableHostQueryTime = DateTime.Now;
         }
@@ -255,11 +254,11 @@ namespace VMWareClient
             QueryCheck(ref log);
 
             var pfSpec = GetHostQuery(StaticHostProperties);
-            ObjectContent[] objContentArry = null;
+            ObjectContent[] objContentArray = null;
 
             try
             {
-                objContentArry = RetrieveProperties(new[] { pfSpec });
+                objContentArray = RetrieveProperties(new[] { pfSpec });
             }
             catch (System.Net.WebException ex)
             {
@@ -268,17 +267,17 @@ namespace VMWareClient
                     throw new TimeoutException();
                 throw;
             }
-            if (objContentArry == null)
+            if (objContentArray == null)
                 throw new InvalidOperationException("QueryStaticHostInformation got null properties");
 
-            PopulateStaticHostInformation(objContentArry[0], ref log);
+            PopulateStaticHostInformation(objContentArray[0], ref log);
             lastStaticHostQueryTime = DateTime.Now;
         }
 
         // Get more frequently changing host information.
-        private void PopulateVariableHostInformation(ObjectContent hostSystemConent, ref string log)
+        private void PopulateVariableHostInformation(ObjectContent hostSystemContent, ref string log)
         {
-            foreach (var dp in hostSystemConent.propSet)
+            foreach (var dp in hostSystemContent.propSet)
                 switch (dp.name)
                 {
                     case "summary.quickStats.overallCpuUsage":		// System wide CPU usage, in MHz
@@ -308,7 +307,7 @@ namespace VMWareClient
             // if this is a multi-host list manager, then we don't want to destroy existing hosts' datastores because
             // this class instance has no data on them (yet?).
             _listDatastores.Clear();
-            _listDatastores.AddRange(PopulateDatastoreInformation(hostSystemConent, _name, ref log));
+            _listDatastores.AddRange(PopulateDatastoreInformation(hostSystemContent, _name, ref log));
 
             if (CpuUsage != null && CpuMhz != null && NumberOfCpuCores != null)
                 _cpuUsagePercentage = (int)Math.Round((double)CpuUsage / ((double)NumberOfCpuCores * (double)CpuMhz) * 100.0);
@@ -330,7 +329,7 @@ namespace VMWareClient
                         _biosVersion = dp.val.ToString();
                         break;
                     case "hardware.biosInfo.releaseDate":
-                        _biosRreleaseDate = (DateTime)dp.val;
+                        _biosReleaseDate = (DateTime)dp.val;
                         break;
                     case "hardware.systemInfo": // hardware identification information as defined by the manufacturer.
                         var hwInfo = dp.val as HostSystemInfo;
@@ -341,7 +340,7 @@ namespace VMWareClient
                         _bootTimeUTC = DateTime.SpecifyKind((DateTime)dp.val, DateTimeKind.Utc);
                         break;
                     case "summary.hardware.memorySize":
-                        _memoryInstalledMB = (int)((long)dp.val / (long)1024 / (long)1024);
+                        _memoryInstalledMB = (int)((long)dp.val / 1024 / 1024);
                         break;
                     case "summary.hardware.cpuModel":
                         _cpuModel = dp.val as string;
@@ -382,13 +381,13 @@ namespace VMWareClient
             QueryCheck(ref log);
 
             var pfSpec = GetVMQuery();
-            ObjectContent[] objContentArry = null;
+            ObjectContent[] objContentArray = null;
 
             try
             {
                 // retrieve the values of all the filtered properties
-                objContentArry = RetrieveProperties(new[] { pfSpec });
-                if (objContentArry == null)
+                objContentArray = RetrieveProperties(new[] { pfSpec });
+                if (objContentArray == null)
                     log += "\r\nQueryVirtualMachineInformation got null properties";
             }
             catch (System.Net.WebException ex)
@@ -399,7 +398,7 @@ namespace VMWareClient
                 throw;
             }
 
-            PopulateVirtualMachineInformation(objContentArry ?? new ObjectContent[0], ref log);
+            PopulateVirtualMachineInformation(objContentArray ?? new ObjectContent[0], ref log);
         }
 
         public int SecondsSinceLastVMListRetrieval()
@@ -537,8 +536,8 @@ namespace VMWareClient
                 var propertySpecs = new PropertySpec[vmProperties.Length];
                 for (var i = 0; i < vmProperties.Length; i++)
                     propertySpecs[i] = new PropertySpec { all = false, pathSet = new[] { "name", vmProperties[i] }, type = "VirtualMachine" };
-                var osPec = new ObjectSpec { obj = _sic.rootFolder, skip = true, selectSet = new SelectionSpec[] { traversalSpec } };
-                var objSpec = new[] { osPec };
+                var objectSpec = new ObjectSpec { obj = _sic.rootFolder, skip = true, selectSet = new SelectionSpec[] { traversalSpec } };
+                var objSpec = new[] { objectSpec };
                 var pfSpec = new PropertyFilterSpec { propSet = propertySpecs, objectSet = objSpec };
                 return pfSpec;
             }
@@ -792,7 +791,7 @@ namespace VMWareClient
                     {
                         foreach (var vmName in vmNames)
                         {
-                            var vms = (VMWareVMStatus)null;
+                            VMWareVMStatus vms = null;
                             foreach (var vmsx in _listVMs)
                             {
                                 if (vmsx.m_name == vmName)
@@ -856,10 +855,10 @@ namespace VMWareClient
                                 }
                             if (vmAndMetrics.m_vmName != null)
                             {
-                                var cnferVal = _idToCounterDefMap[val.id.counterId];
-                                vmAndMetrics.m_counterName = cnferVal.m_counterName;
-                                vmAndMetrics.m_unit = cnferVal.m_unit;
-                                bool convertValToPercent = cnferVal.m_unit == "percent";
+                                var counterDef = _idToCounterDefMap[val.id.counterId];
+                                vmAndMetrics.m_counterName = counterDef.m_counterName;
+                                vmAndMetrics.m_unit = counterDef.m_unit;
+                                bool convertValToPercent = counterDef.m_unit == "percent";
 
                                 // Because we spec VMware to have veiws on counters based on groups of counters we're interested in,
                                 // they all have the same unit.  So we can assume all resultant unit values in each structure below will all have
@@ -868,11 +867,11 @@ namespace VMWareClient
                                 var k = 0;
                                 foreach (var sampleInfo in entity.sampleInfo)
                                 {
-                                    var valud = (int)metrics.value[k];
+                                    var sampleValue = (int)metrics.value[k];
                                     if (convertValToPercent)
-                                        vmAndMetrics.m_values.Add(sampleInfo.timestamp, valud / 100.0);
+                                        vmAndMetrics.m_values.Add(sampleInfo.timestamp, sampleValue / 100.0);
                                     else
-                                        vmAndMetrics.m_values.Add(sampleInfo.timestamp, valud);
+                                        vmAndMetrics.m_values.Add(sampleInfo.timestamp, sampleValue);
                                     k++;
                                 }
                                 ret.Add(vmAndMetrics);
@@ -929,9 +928,9 @@ namespace VMWareClient
         {
             get { return _biosVersion; }
         }
-        public DateTime? BiosRreleaseDate
+        public DateTime? BiosReleaseDate
         {
-            get { return _biosRreleaseDate; }
+            get { return _biosReleaseDate; }
         }
         public DateTime? BootTimeUTC
         {
@@ -1026,7 +1025,6 @@ namespace VMWareClient
         {
             _vmWareProductName = _sic.about.name;
             _vmWareVersion = _sic.about.version;
-            var apiVersion = _sic.about.apiVersion;
             var buildStr = _sic.about.build;
             int build;
             if (int.TryParse(buildStr, out build))
@@ -1100,18 +1098,18 @@ namespace VMWareClient
             {
                 case ConnectionState.Authenticated: break;
                 case ConnectionState.Stale:
-                    bool lnsuccess = false;
+                    bool loggedIn = false;
                     if (AutomaticallyRefreshStaleConnection)
                     {
                         if (_username != "")
                         {
                             log += "\r\nStale connection - logging in again";
-                            lnsuccess = Login(_username, _password, ref log);
+                            loggedIn = Login(_username, _password, ref log);
                         }
                         else
                             log += "\r\nStale connection - don't have credentials to login again";
                     }
-                    if (!lnsuccess)
+                    if (!loggedIn)
                         throw new InvalidOperationException("Connection stale - Information can only be queried when ConnectionState is authenticated");
                     break;
                 default:
@@ -1175,7 +1173,7 @@ namespace VMWareClient
 
         private ManagedObjectReference CreatePropertyFilter(string[] propertyArray, string objectType, TraversalSpec traversalSpec)
         {
-            var filter = (ManagedObjectReference)null;
+            ManagedObjectReference filter = null;
             try
             {
                 var propertySpec = new PropertySpec();
@@ -1189,14 +1187,12 @@ namespace VMWareClient
                 objSpec.skip = true;
 
                 var objSpecs = new ObjectSpec[] { objSpec };
-                var traverSpec = traversalSpec;
-                objSpec.selectSet = new SelectionSpec[] { traverSpec };
+                objSpec.selectSet = new SelectionSpec[] { traversalSpec };
 
                 var pSpec = new PropertyFilterSpec();
                 pSpec.propSet = propertySpecs;
                 pSpec.objectSet = objSpecs;
 
-                var pSpecs = new PropertyFilterSpec[] { pSpec };
                 filter = _service.CreateFilter(_sic.propertyCollector, pSpec, false);
             }
             catch (Exception)
