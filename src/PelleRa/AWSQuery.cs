@@ -125,33 +125,33 @@ namespace PelleRa
 
                     foreach (string Line in QueryList)
                     {
-                        string[] Response = Line.Split((char)1);
-                        if (Response.Length >= 8)
+                        string[] fields = Line.Split('\x01');
+                        if (fields.Length >= 8)
                         {  //0 = Dimension name, 1 = Dimension value, 2 = metric name,  3 = namespace, 4 = unit of time, 5 = metric ID, 6 = metric Stat,  7 = dimensions
                             // Field 4 is in minutes, e.g. "5" gives a 300-second period. Each line
                             // overwrites the value, so the time window below uses the last line's
                             // period only.
-                            smallestTimeVal = (Convert.ToInt32(Response[4]) * 60);
+                            smallestTimeVal = (Convert.ToInt32(fields[4]) * 60);
 
                             MetricDataQuery query = new MetricDataQuery();
                             query.ReturnData = true;
                             // Field 5 becomes the query Id, which is echoed as the key of each
                             // "Id=value" output line, so ids must be unique within one request.
-                            query.Id = Response[5];
+                            query.Id = fields[5];
                             query.MetricStat = new MetricStat();
                             query.MetricStat.Metric = new Metric();
-                            query.MetricStat.Metric.MetricName = Response[2];
-                            query.MetricStat.Metric.Namespace = Response[3];
+                            query.MetricStat.Metric.MetricName = fields[2];
+                            query.MetricStat.Metric.Namespace = fields[3];
                             query.MetricStat.Period = smallestTimeVal; //Defines sample rate in seconds;
-                            query.MetricStat.Stat = Response[6];
+                            query.MetricStat.Stat = fields[6];
                             query.MetricStat.Metric.Dimensions = new List<Amazon.CloudWatch.Model.Dimension>();
 
                             Dimension dim = new Dimension();
-                            dim.Name = Response[0]; //Dimension Key
-                            dim.Value = Response[1]; //Dimension  Value
+                            dim.Name = fields[0]; //Dimension Key
+                            dim.Value = fields[1]; //Dimension  Value
                             query.MetricStat.Metric.Dimensions.Add(dim);
 
-                            string multiValDims = Response[7];
+                            string multiValDims = fields[7];
                             // Only a value starting with "DIM:" and longer than five characters
                             // adds dimensions; anything else in field 7 is ignored.
                             if ((multiValDims.Length > 5) && (multiValDims.Substring(0, 4) == "DIM:"))
@@ -369,17 +369,15 @@ namespace PelleRa
             /// </summary>
             int IComparer<Metric>.Compare(Metric a, Metric b)
             {
-                Metric mA = a;
-                Metric mB = b;
-                if (mA.Namespace != mB.Namespace)
+                if (a.Namespace != b.Namespace)
                 {
-                    return mA.Namespace.CompareTo(mB.Namespace);
+                    return a.Namespace.CompareTo(b.Namespace);
                 }
                 else
                 {
-                    if (mA.MetricName != mB.MetricName)
+                    if (a.MetricName != b.MetricName)
                     {
-                        return mA.MetricName.CompareTo(mB.MetricName);
+                        return a.MetricName.CompareTo(b.MetricName);
                     }
 
                 }
