@@ -17,8 +17,6 @@ using Azure.Identity;
 using Azure.ResourceManager;
 using Azure.ResourceManager.Resources;
 using System;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
@@ -58,7 +56,7 @@ namespace PelleRa
             string errMsg = "";
             // Stays empty unless the archive is read, so every failure before RETDEXID is read
             // ends in the log-and-return-1 path at the bottom.
-            string cdDexID = "";            
+            string retDexID = "";            
 
             // The GET reply (the archive XML) is placed in request; a false result means the
             // server could not be reached, which is recorded in errMsg.
@@ -100,7 +98,7 @@ namespace PelleRa
 
                     // RETDEXID is read after all counter entries; if it is absent, no reply is
                     // ever sent for this request.
-                    oArchIn.ReadFromArchive("RETDEXID", ref cdDexID);
+                    oArchIn.ReadFromArchive("RETDEXID", ref retDexID);
 
                     Request.RecordErrMsg("HandleGetMetricValues",
                             string.Format("Starting to get Azure values from resource {0}", resID));
@@ -327,7 +325,7 @@ namespace PelleRa
                 }
                 else
                 {
-                    // cdDexID is still empty here, so the request ends in the log-and-return-1
+                    // retDexID is still empty here, so the request ends in the log-and-return-1
                     // path.
                     errMsg = "corrupt XML archive";
                 }
@@ -338,7 +336,7 @@ namespace PelleRa
             }
 
             // A reply can only be sent once RETDEXID was read; the archive is built fresh for it.
-            if (cdDexID.Length > 0)
+            if (retDexID.Length > 0)
             {
                 if ((oValMap.Count == 0) && (errMsg.Length == 0))
                 {
@@ -366,10 +364,8 @@ namespace PelleRa
                 eCode = Request.rrCode.S_SUCCESS;
                 // The archive XML is wrapped in DEXID/DATA elements. The PUT result is not
                 // checked, so 0 is returned even if delivery failed.
-                string arg1 = string.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>",
-                                            cdDexID, oArchOut.GetXML());
                 oReq2.SendRequest(RID_DATA_EXCHANGE_PUT,
-                                 arg1,
+                                 string.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", retDexID, oArchOut.GetXML()),
                                  ref request2, ref eCode, true, "HandleGetMetricValues");
                 return 0;
             }
@@ -606,9 +602,8 @@ namespace PelleRa
                 Request oReq2 = new Request();
                 string request2 = "";
                 Request.rrCode eCode2 = Request.rrCode.S_SUCCESS;
-                string arg1 = string.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", errDexID, errMsg);
                 oReq2.SendRequest(RID_DATA_EXCHANGE_PUT,
-                                arg1,
+                                string.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", errDexID, errMsg),
                                 ref request2, ref eCode2, true, "HandleGetMetricListForDevice");
                 return 1;
             }
@@ -639,9 +634,8 @@ namespace PelleRa
             string request = "";
             Request.rrCode eCode = Request.rrCode.S_SUCCESS;
 
-            string arg2 = string.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", dataDexID, oArchOut.GetXML());
             // The PUT result is not checked; 0 is returned once the archive has been sent.
-            oReq3.SendRequest(RID_DATA_EXCHANGE_PUT, arg2, ref request, ref eCode, true, "HandleGetMetricListForDevice");
+            oReq3.SendRequest(RID_DATA_EXCHANGE_PUT, string.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", dataDexID, oArchOut.GetXML()), ref request, ref eCode, true, "HandleGetMetricListForDevice");
             return 0;
         }
 
@@ -875,8 +869,7 @@ namespace PelleRa
                 string request = "";
                 Request.rrCode eCode = Request.rrCode.S_SUCCESS;
 
-                string arg2 = string.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", dataDexID, oArchOut.GetXML());
-                oReq.SendRequest(RID_DATA_EXCHANGE_PUT, arg2, ref request, ref eCode, true, "HandleGetResourceListForCreds");
+                oReq.SendRequest(RID_DATA_EXCHANGE_PUT, string.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", dataDexID, oArchOut.GetXML()), ref request, ref eCode, true, "HandleGetResourceListForCreds");
                 return 0;
             }
             catch (Exception e1)
@@ -889,9 +882,8 @@ namespace PelleRa
                 Request oReq = new Request();
                 string request = "";
                 Request.rrCode eCode = Request.rrCode.S_SUCCESS;
-                string arg1 = string.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", errDexID, msgTxt);
                 oReq.SendRequest(RID_DATA_EXCHANGE_PUT,
-                                 arg1,
+                                 string.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", errDexID, msgTxt),
                                  ref request, ref eCode, true, "HandleGetResourceListForCreds");
                 return 1;
             }
@@ -921,9 +913,8 @@ namespace PelleRa
                 Request oReq2 = new Request();
                 string request2 = "";
                 Request.rrCode eCode2 = Request.rrCode.S_SUCCESS;
-                string arg1 = string.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", errDexID, errMsg);
                 oReq2.SendRequest(RID_DATA_EXCHANGE_PUT,
-                                 arg1,
+                                 string.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", errDexID, errMsg),
                                  ref request2, ref eCode2, true, "HandleVerifyAzureCreds");
                 return 1;
             }
@@ -1045,11 +1036,6 @@ namespace PelleRa
             // If we're here, no usable token could be gotten from the token pool
             // reload token
             var credential = new ClientSecretCredential(tenantID, clientID, clientSecret);
-            var armClient = new ArmClient(credential);
-
-            using var httpClient = new System.Net.Http.HttpClient();
-            httpClient.DefaultRequestHeaders.AcceptLanguage.Clear();
-            httpClient.DefaultRequestHeaders.AcceptLanguage.Add(new StringWithQualityHeaderValue("en"));
 
             try
             {
