@@ -103,15 +103,15 @@ namespace MiveRex
       sLogLine += String.Format( "SPM:{0} ", ( System.DateTime.Now - dt ).Seconds );
       ReqRespDNClient.Request.sHostServer = args[0];
       ReqRespDNClient.Request.sPort = Convert.ToUInt16( args[1] );
-      UInt32 countFileSize = Convert.ToUInt32( args[2] );
-      string countFileName = args[3];
+      UInt32 mapSize = Convert.ToUInt32( args[2] );
+      string mapName = args[3];
       string incomingEventName = args[4];
       string outgoingEventName = args[5];
       string shutdownEventName = args[6];
       Int32 parentProcessId = Convert.ToInt32( args[7] );
-      string shouldPrint = args[8];
+      string debugFlag = args[8];
 
-      if ( shouldPrint == "D" )
+      if ( debugFlag == "D" )
         bDebugging = true;
 
       ReqRespDNClient.Request.sLogFilePath = args[9];
@@ -139,7 +139,7 @@ namespace MiveRex
       opTimeout.Start();
       // Final timeout -- Allow a user-defined maximum time to shut down, and then stop it by force
       System.Timers.Timer forceShutdownTimer = null;
-      forceShutdownTimer = new System.Timers.Timer( (double)( killPHAfterMinutes * 60u * 1000u ) );
+      forceShutdownTimer = new System.Timers.Timer( killPHAfterMinutes * 60u * 1000u );
       forceShutdownTimer.Elapsed += new System.Timers.ElapsedEventHandler( forceShutdownTimer_Elapsed );
       forceShutdownTimer.Start();
 
@@ -151,8 +151,8 @@ namespace MiveRex
 
       ReqRespDNClient.Request.RecordErrMsg( "Helper", String.Format( "Helper starting up - {0}, ver={1}, log={2}", incomingEventName, System.Reflection.Assembly.GetExecutingAssembly().GetName().Version, sLogLine ) );
 
-      m_mmf.Create( countFileSize, countFileName );
-      m_dataStream = m_mmf.MapView( MapAccess.FileMapAllAccess, 0, countFileSize );
+      m_mmf.Create( mapSize, mapName );
+      m_dataStream = m_mmf.MapView( MapAccess.FileMapAllAccess, 0, mapSize );
 
       EventWaitHandle incoming_alert = new EventWaitHandle( false, System.Threading.EventResetMode.AutoReset, incomingEventName );
       EventWaitHandle outgoing_alert = new EventWaitHandle( true, System.Threading.EventResetMode.AutoReset, outgoingEventName );
@@ -172,7 +172,7 @@ namespace MiveRex
       System.Diagnostics.Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.BelowNormal;
 
       // Continue to run until explicitly shut down AND all outstanding calls have completed.
-      String sCountDataAsString = "";
+      String sDebugMsg = "";
 
       while ( bKeepRunning || inProgressRequests > 0 )
       {
@@ -181,22 +181,22 @@ namespace MiveRex
           //abort wait if parent process takes too long
           continue;
 
-        sCountDataAsString = "";
-        DateTime specialStart = System.DateTime.Now;
+        sDebugMsg = "";
+        DateTime requestStart = System.DateTime.Now;
         // safely read required info from inter-process memory
         m_dataStream.Seek( 0, SeekOrigin.Begin );
-        byte[] countData = new byte[countFileSize];
-        m_dataStream.Read( countData, 0, (int)countFileSize );
-        string countDataAsString = Encoding.Unicode.GetString( countData );
-        countDataAsString = countDataAsString.TrimEnd( '\0' );
-        sCountDataAsString += String.Format( "Read:{0}ms ", System.DateTime.Now.Subtract( specialStart ).TotalMilliseconds );
+        byte[] requestBytes = new byte[mapSize];
+        m_dataStream.Read( requestBytes, 0, (int)mapSize );
+        string request = Encoding.Unicode.GetString( requestBytes );
+        request = request.TrimEnd( '\0' );
+        sDebugMsg += String.Format( "Read:{0}ms ", System.DateTime.Now.Subtract( requestStart ).TotalMilliseconds );
 
         // Get the parameter (a request), and return id where output should go in shared memory.
         UInt32 returnCodeKey = 0xFFFFFFFF;
-        if ( countDataAsString.Length > 7 && countDataAsString.Substring( 0, 7 ) == "RETCODE" )
+        if ( request.Length > 7 && request.Substring( 0, 7 ) == "RETCODE" )
         {
           // Get return code
-          String[] tokens = countDataAsString.Split( ' ' );
+          String[] tokens = request.Split( ' ' );
           Int32 callingProcessId = Convert.ToInt32( tokens[1] );
 
           if ( callingProcessId != Process.GetCurrentProcess().Id )
@@ -209,7 +209,7 @@ namespace MiveRex
             continue;
           }
 
-          string[] sCombinedKeyTokens = countDataAsString.Split( '|' );
+          string[] sCombinedKeyTokens = request.Split( '|' );
           if ( sCombinedKeyTokens.Length > 1 )
           {
             UInt32 callingThreadKey = Convert.ToUInt32( sCombinedKeyTokens[1] );
@@ -219,7 +219,7 @@ namespace MiveRex
               else
                 returnCodeKey = 0xFFFFFFFE;
           }
-          sCountDataAsString += String.Format( "GetRetCode:{0}ms ", System.DateTime.Now.Subtract( specialStart ).TotalMilliseconds );
+          sDebugMsg += String.Format( "GetRetCode:{0}ms ", System.DateTime.Now.Subtract( requestStart ).TotalMilliseconds );
         }
         else
         {
@@ -247,27 +247,27 @@ namespace MiveRex
               }
           }
 
-          sCountDataAsString += String.Format( "SetRetCode:{0}ms ", System.DateTime.Now.Subtract( specialStart ).TotalMilliseconds );
+          sDebugMsg += String.Format( "SetRetCode:{0}ms ", System.DateTime.Now.Subtract( requestStart ).TotalMilliseconds );
 
           Interlocked.Increment( ref inProgressRequests );
           CallParam p = new CallParam();
-          p.cmd = countDataAsString;
+          p.cmd = request;
           p.returnCodeKey = returnCodeKey;
           ThreadPool.QueueUserWorkItem( new WaitCallback( ProcessReq ), p );
 
-          sCountDataAsString += String.Format( "Queue:{0}ms ", System.DateTime.Now.Subtract( specialStart ).TotalMilliseconds );
+          sDebugMsg += String.Format( "Queue:{0}ms ", System.DateTime.Now.Subtract( requestStart ).TotalMilliseconds );
         }
 
         // Write it to the stream.
         byte[] ReturnCodeInBytes = BitConverter.GetBytes( returnCodeKey );
         m_dataStream.Seek( 0, SeekOrigin.Begin );
         m_dataStream.Write( ReturnCodeInBytes, 0, 4 );
-        sCountDataAsString += String.Format( "Write:{0}ms ", System.DateTime.Now.Subtract( specialStart ).TotalMilliseconds );
+        sDebugMsg += String.Format( "Write:{0}ms ", System.DateTime.Now.Subtract( requestStart ).TotalMilliseconds );
 
         outgoing_alert.Set();
 
-        if ( System.DateTime.Now.Subtract( specialStart ).TotalSeconds > 5.0 )
-          ReqRespDNClient.Request.RecordErrMsg( "SLOW ", sCountDataAsString );
+        if ( System.DateTime.Now.Subtract( requestStart ).TotalSeconds > 5.0 )
+          ReqRespDNClient.Request.RecordErrMsg( "SLOW ", sDebugMsg );
       } // EO while quitting or requests in progress
 
       // Tell .NET code we are shutting down.
@@ -1009,8 +1009,8 @@ namespace MiveRex
         webReq.KeepAlive = false;
         webReq.Timeout = 30000;
         webReq.Method = "GET";
-        using ( WebResponse responseStuff = webReq.GetResponse() )
-        using ( StreamReader sr = new StreamReader( responseStuff.GetResponseStream(), Encoding.UTF8 ) )
+        using ( WebResponse response = webReq.GetResponse() )
+        using ( StreamReader sr = new StreamReader( response.GetResponseStream(), Encoding.UTF8 ) )
           s = sr.ReadToEnd();
       }
       catch ( System.Exception e )
@@ -1171,7 +1171,7 @@ namespace MiveRex
             TimeSpan timeToLoad;
             string s = DownloadPage( sUrl, out timeToLoad );
             long pageLen = -1;
-            if ( null != (object)s )
+            if ( null != s )
             {
               pageLen = s.Length;
             }
@@ -1248,7 +1248,7 @@ namespace MiveRex
             TimeSpan timeToLoad;
             string s = DownloadPage( sUrl, out timeToLoad );
             long pageLen = -1;
-            if ( null != (object)s )
+            if ( null != s )
             {
               pageLen = s.Length;
             }
