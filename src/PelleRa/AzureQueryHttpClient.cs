@@ -295,12 +295,12 @@ namespace PelleRa
                 }
 
                 Request reply = new Request();
-                string errMsg2 = "";
+                string answer = "";
 
                 code = Request.rrCode.S_SUCCESS;
                 // The outcome of sending the reply is not checked, and 0 is returned whenever a
                 // reply was attempted, even if an error was sent.
-                reply.SendRequest(RID_DATA_EXCHANGE_PUT, String.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", replyDexID, archive.GetXML()), ref errMsg2, ref code, true, "HandleGetMetricValues");
+                reply.SendRequest(RID_DATA_EXCHANGE_PUT, String.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", replyDexID, archive.GetXML()), ref answer, ref code, true, "HandleGetMetricValues");
                 return 0;
             }
 
@@ -421,7 +421,7 @@ namespace PelleRa
         {
             // The key read here is "TENTANTID", which differs from the "TENANTID" element read in
             // HandleGetMetricValues. The command line has to supply it under this spelling.
-            string tenantID = cmdLine["TENTANTID"], clientID = cmdLine["CLIENTID"], clientSecret = cmdLine["CLIENTSECRET"], replyDexID = cmdLine["ERRDEXID"], relDexID = cmdLine["DATADEXID"], resID = cmdLine["RESID"];
+            string tenantID = cmdLine["TENTANTID"], clientID = cmdLine["CLIENTID"], clientSecret = cmdLine["CLIENTSECRET"], errDexID = cmdLine["ERRDEXID"], dataDexID = cmdLine["DATADEXID"], resID = cmdLine["RESID"];
             List<AzureMetricDef> metricList = new List<AzureMetricDef>();
 
             string errMsg = "";
@@ -617,10 +617,10 @@ namespace PelleRa
             if ( errMsg.Length > 0 )
             {
                 Request req = new Request();
-                string errMsg2 = "";
+                string errAnswer = "";
 
                 ReqRespDNClient.Request.rrCode code = Request.rrCode.S_SUCCESS;
-                req.SendRequest(RID_DATA_EXCHANGE_PUT, String.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", replyDexID, errMsg), ref errMsg2, ref code, true, "HandleGetMetricListForDevice");
+                req.SendRequest(RID_DATA_EXCHANGE_PUT, String.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", errDexID, errMsg), ref errAnswer, ref code, true, "HandleGetMetricListForDevice");
                 return 1;
             }
 
@@ -647,16 +647,16 @@ namespace PelleRa
             }
 
             Request req2 = new Request();
-            string errMsg3 = "";
+            string dataAnswer = "";
 
             ReqRespDNClient.Request.rrCode code2 = Request.rrCode.S_SUCCESS;
-            req2.SendRequest(RID_DATA_EXCHANGE_PUT, String.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", relDexID, archive.GetXML()), ref errMsg3, ref code2, true, "HandleGetMetricListForDevice");
+            req2.SendRequest(RID_DATA_EXCHANGE_PUT, String.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", dataDexID, archive.GetXML()), ref dataAnswer, ref code2, true, "HandleGetMetricListForDevice");
             return 0;
         }
 
         public static uint HandleGetResourceListForCreds(Arguments cmdLine, bool bDebugging)
         {
-            string tenantID = cmdLine["TENTANTID"], clientID = cmdLine["CLIENTID"], clientSecret = cmdLine["CLIENTSECRET"], replyDexID = cmdLine["ERRDEXID"], relDexID = cmdLine["DATADEXID"];
+            string tenantID = cmdLine["TENTANTID"], clientID = cmdLine["CLIENTID"], clientSecret = cmdLine["CLIENTSECRET"], errDexID = cmdLine["ERRDEXID"], dataDexID = cmdLine["DATADEXID"];
 
             try
             {
@@ -710,10 +710,10 @@ namespace PelleRa
 
                 {
                     Request req2 = new Request();
-                    string errMsg3 = "";
+                    string dataAnswer = "";
 
                     ReqRespDNClient.Request.rrCode code2 = Request.rrCode.S_SUCCESS;
-                    req2.SendRequest(RID_DATA_EXCHANGE_PUT, String.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", relDexID, archive.GetXML()), ref errMsg3, ref code2, true, "HandleGetResourceListForCreds");
+                    req2.SendRequest(RID_DATA_EXCHANGE_PUT, String.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", dataDexID, archive.GetXML()), ref dataAnswer, ref code2, true, "HandleGetResourceListForCreds");
                     return 0;
                 }
             }
@@ -727,10 +727,10 @@ namespace PelleRa
                 }
 
                 Request req = new Request();
-                string errMsg2 = "";
+                string errAnswer = "";
 
                 ReqRespDNClient.Request.rrCode code = Request.rrCode.S_SUCCESS;
-                req.SendRequest(RID_DATA_EXCHANGE_PUT, String.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", replyDexID, errMsg), ref errMsg2, ref code, true, "HandleGetResourceListForCreds");
+                req.SendRequest(RID_DATA_EXCHANGE_PUT, String.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", errDexID, errMsg), ref errAnswer, ref code, true, "HandleGetResourceListForCreds");
 
                 return 1;
             }
@@ -846,7 +846,7 @@ namespace PelleRa
         /// </summary>
         public static uint HandleVerifyAzureCreds(Arguments cmdLine, bool bDebugging)
         {
-            string tenantID = cmdLine["TENTANTID"], clientID = cmdLine["CLIENTID"], clientSecret = cmdLine["CLIENTSECRET"], replyDexID = cmdLine["ERRDEXID"];
+            string tenantID = cmdLine["TENTANTID"], clientID = cmdLine["CLIENTID"], clientSecret = cmdLine["CLIENTSECRET"], errDexID = cmdLine["ERRDEXID"];
 
             string errMsg = "";
 
@@ -859,10 +859,10 @@ namespace PelleRa
             }
 
             Request req = new Request();
-            string errMsg2 = "";
+            string errAnswer = "";
 
             ReqRespDNClient.Request.rrCode code = Request.rrCode.S_SUCCESS;
-            req.SendRequest(RID_DATA_EXCHANGE_PUT, String.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", replyDexID, errMsg), ref errMsg2, ref code, true, "HandleVerifyAzureCreds");
+            req.SendRequest(RID_DATA_EXCHANGE_PUT, String.Format("<DEXID>{0}</DEXID><DATA>{1}</DATA>", errDexID, errMsg), ref errAnswer, ref code, true, "HandleVerifyAzureCreds");
             return 1;
         }
     }
