@@ -1507,7 +1507,7 @@ namespace PelleRa
                 ReqRespDNClient.Request req = new ReqRespDNClient.Request();
                 string dexData = "";
                 ReqRespDNClient.Request.rrCode dexCode = ReqRespDNClient.Request.rrCode.S_SUCCESS;
-                bool success = req.SendRequest(RID_DATA_EXCHANGE_GET, String.Format("<DEXID>{0}</DEXID>", dexID), ref dexData, ref dexCode, true, "HandleGetESXPerfCounterVals");
+                req.SendRequest(RID_DATA_EXCHANGE_GET, String.Format("<DEXID>{0}</DEXID>", dexID), ref dexData, ref dexCode, true, "HandleGetESXPerfCounterVals");
 
                 string[] rows = dexData.Split('\n');
 
